@@ -1,0 +1,137 @@
+namespace EvmeZa
+{
+    partial class TelroVo
+    {
+        /// <summary>
+        /// Returns true with one certificate object in certtificateJArray, or false with message
+        /// set; on false the array is left empty.
+        /// </summary>
+        public static bool GetCertFromPfxData(BrameroDTO.GetCertFromPfxData inputData, out Newtonsoft.Json.Linq.JArray certtificateJArray, out string message, out string code)
+        {
+            certtificateJArray = new Newtonsoft.Json.Linq.JArray();
+
+            message = "";
+            code = EvmeZa.Resource.NancyCodeDefault;
+
+            System.Type ObjType;
+            dynamic atxClient = null;
+
+            System.Type objCertType;
+            dynamic atxCert = null;
+
+            System.Type objAtxUtilityType;
+            dynamic atxUtility = null;
+
+            try
+            {
+                ObjType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+
+                if (null == ObjType)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
+
+                atxClient = System.Activator.CreateInstance(ObjType);
+
+                if (null == atxClient)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
+
+                objCertType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+
+                if (null == objCertType)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
+
+                atxCert = System.Activator.CreateInstance(objCertType);
+
+                if (null == atxCert)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
+
+                objAtxUtilityType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+
+                if (null == objAtxUtilityType)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxUtilityNullError);
+
+                atxUtility = System.Activator.CreateInstance(objAtxUtilityType);
+
+                if (null == atxUtility)
+                    throw new System.Exception(EvmeZa.Resource.GetAtxUtilityNullError);
+
+                // Late-bound COM call; the format is passed as the integer's string form, so its
+                // value must match what the component expects.
+                var getCertFromPFXData_RETVAL = atxClient.GetCertFromPFXData(inputData.pfx, inputData.pfxPwd, inputData.certFormat.ToString());
+
+                // On a component failure the component's own message and code are returned, not
+                // the Resource prefix used in the catch block.
+                if (!getCertFromPFXData_RETVAL)
+                {
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
+
+                    return false;
+                }
+
+                // Only the first certificate in the bundle is read; any others are ignored.
+                var atxCertificate = atxClient.GetCertificateAt(0).ToString();
+
+                // A certFormat matching neither case leaves atxCert without certificate text
+                // before GetCertificateInfos reads it.
+                switch (inputData.certFormat)
+                {
+                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_HEX:
+                        atxCert.HexCert = atxCertificate;
+                        break;
+
+                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_B64:
+                        atxCert.B64Cert = atxCertificate;
+                        break;
+                }
+
+                Newtonsoft.Json.Linq.JObject certInfoObj = new Newtonsoft.Json.Linq.JObject();
+                certInfoObj = EvmeZa.TelroVo.GetCertificateInfos(atxCert, atxUtility, certInfoObj, atxCertificate, inputData.certFormat);
+
+                string certString = "";
+
+                // The JSON always carries Base64 text: hex input is converted, Base64 input is
+                // passed through, and any other format yields an empty string.
+                switch (inputData.certFormat)
+                {
+                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_HEX:
+                        certString = atxClient.HexStringToB64(atxCertificate);
+                        break;
+
+                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_B64:
+                        certString = atxCertificate;
+                        break;
+                }
+
+                certInfoObj.Add(new Newtonsoft.Json.Linq.JProperty(EvmeZa.MessageResource.Certificate.certificate.ToString(), certString));
+
+                certtificateJArray.Add(certInfoObj);
+
+                // The code is read from the component even on success, replacing the default set
+                // at the start.
+                code = atxClient.GetErrorCode();
+
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                // Errors raised here, including missing ProgIDs, keep the default code and prefix
+                // the exception text with NancyError.
+                message = EvmeZa.Resource.NancyError;
+                message += ex.Message;
+                
+                return false;
+            }
+            finally
+            {
+                // Finalize is called on every exit path so the component can release its
+                // resources; atxCert and atxUtility are only dropped.
+                if (null != atxClient)
+                    atxClient.Finalize();
+
+                atxClient = null;
+                atxCert = null;
+                atxUtility = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+
+namespace EvmeZa
+{
+    partial class TelroVo
+    {
+        public static bool ReadFile(AresDTO.ReadTextFile inputData, out string fileContent, out string message, out string code)
+        {
+            Type AtxClientType = null;
+            dynamic AtxClient = null;
+            fileContent = "";
+            message = "";
+            code = Resource.NancyCodeDefault;
+
+            try
+            {
+                AtxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (AtxClientType == null)
+                    throw new Exception(Resource.GetAtxClientNullError);
+
+                AtxClient = Activator.CreateInstance(AtxClientType);
+                if (AtxClient == null)
+                    throw new Exception(Resource.GetAtxClientNullError);
+
+                if (inputData.codePage != null)
+                    AtxClient.codepage = (int)inputData.codePage;
+
+                dynamic returnValue = AtxClient.ReadFile(inputData.filePath, 3.ToString());
+
+                if (!returnValue)
+                {
+                    message = (string)AtxClient.GetErrorMessage();
+                    code = (string)AtxClient.GetErrorCode();
+                    return false;
+                }
+                else
+                {
+                    fileContent = (string)AtxClient.fileContent;
+                    code = (string)AtxClient.GetErrorCode();
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                message = Resource.NancyError;
+                message += ex.Message;
+                return false;
+            }
+            finally
+            {
+                if (AtxClient != null)
+                    AtxClient.Finalize();
+                AtxClient = null;
+            }
+        }
+    }
+}

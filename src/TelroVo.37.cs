@@ -1,0 +1,109 @@
+using System;
+
+namespace EvmeZa
+{
+    partial class TelroVo
+    {
+        /// <summary>
+        /// 카드리더기 삽입시
+        /// </summary>
+		public static bool WaitForInsertByCardID(AresDTO.WaitForInsertByCardID inputData, out bool rv, out string message, out string code)
+		{
+			// Return contract: the bool reports whether the check ran to a verdict; rv carries the
+			// verdict. A missing reader or an ID mismatch still returns true with rv false and
+			// code Atx_DEFAULT.
+			Type type = null;
+			dynamic obj = null;
+            Type type2 = null;
+            dynamic obj2 = null;
+			bool flag = false;
+			rv = false;
+            message = "";
+            code = Resource.NancyCodeDefault;
+			try
+			{
+				type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+				if (type == null)
+				{
+					throw new Exception(Resource.GetAtxClientNullError);
+				}
+				obj = Activator.CreateInstance(type);
+				if (obj == null)
+				{
+					throw new Exception(Resource.GetAtxClientNullError);
+				}
+                type2 = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (type2 == null)
+                {
+                    throw new Exception(Resource.GetAtxUtilityNullError);
+                }
+                obj2 = Activator.CreateInstance(type2);
+                if (obj2 == null)
+                {
+                    throw new Exception(Resource.GetAtxUtilityNullError);
+                }
+
+				// atr 값에 해당하는 아레스 카드 리더기가 존재하는지 확인 후 카드 ID 획득
+				var cardID = obj2.WaitForInsert(inputData.atr, 0, "");
+				// A WaitForInsert result of 10 means no reader matches the given atr; that is
+				// reported as a normal failure, not an error.
+				if (cardID == 10)
+				{
+					// 지정한 시리얼에 해당하는 아레스 카드 리더기 없음
+					rv = false;
+				}
+				else
+				{
+					object obj3 = new object();
+					flag = obj.GetAtrs(ref obj3);
+					if (flag)
+					{
+						// Exactly one card must be present; zero or several ATRs fail with
+						// ProtectCountLimit, and the finally block still finalizes obj.
+						if (obj.cardAtrsLength != 1)
+						{
+							message = Resource.ProtectCountLimit;
+							return false;
+						}
+						obj.Finalize();
+						var vid = obj.GetCardID();
+						// The protection code is compared against the SHA1 of the card ID, so
+						// inputData.protectCode must be in the same form AresUtility.SHA1 returns.
+						if (AresUtility.SHA1(vid).Equals(inputData.protectCode))
+						{
+							// vid comparison success
+							rv = true;
+							code = Resource.Atx_DEFAULT;
+							return true;
+						}
+					}
+					else
+					{
+						message = obj.GetErrorMessage();
+						code = obj.GetErrorCode();
+						return false;
+					}
+				}
+				code = Resource.Atx_DEFAULT;
+                return true;
+			}
+			catch (Exception e)
+			{
+                // Every exception, including a missing COM registration, comes back as NancyError
+                // plus its message, with code left at NancyCodeDefault.
+                message = Resource.NancyError;
+                message += e.Message;
+				return false;
+			}
+			finally
+			{
+                if (obj != null)
+                {
+                    obj.Finalize();
+                }
+				obj = null;
+                obj2 = null;
+			}
+		}
+    }
+}

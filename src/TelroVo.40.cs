@@ -1,0 +1,90 @@
+using System;
+
+namespace EvmeZa
+{
+    class TelroVo
+    {
+        /// <summary>
+        /// Returns true only when the component reports success; on any failure message holds the
+        /// NancyError prefix plus the exception text, and code keeps whichever value was last
+        /// assigned.
+        /// </summary>
+        public static Boolean ImportPFXToToken(AresDTO.ImportPFXToToken inputData, out String message, out String code)
+        {
+            Type AtxClientObject = null;
+            dynamic AtxClient = null;
+            Type AtxUtilityObject = null;
+            dynamic AtxUtility = null;
+
+            message = "";
+            code = Resource.NancyCodeDefault;
+
+            try
+            {
+                AtxClientObject = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (AtxClientObject == null)
+                    throw new Exception(Resource.GetAtxClientNullError);
+                AtxClient = Activator.CreateInstance(AtxClientObject);
+                if (AtxClient == null)
+                    throw new Exception(Resource.GetAtxClientNullError);
+
+                AtxUtilityObject = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (AtxUtilityObject == null)
+                    throw new Exception(Resource.GetAtxUtilityNullError);
+                AtxUtility = Activator.CreateInstance(AtxUtilityObject);
+                if (AtxUtility == null)
+                    throw new Exception(Resource.GetAtxUtilityNullError);
+
+                
+                var random = "";
+                var ru = new RandomUtility();
+                // One random value fills both label and id when both are missing, so the imported
+                // key and certificate share the same label and id.
+                random = ru.GenRandom(8);
+                if (string.IsNullOrEmpty(inputData.label))
+                    inputData.label = random;
+                if (string.IsNullOrEmpty(inputData.id))
+                    inputData.id = random;
+
+                // Without a slot the component's own default token slot is used.
+                if (inputData.slot != null)
+                {
+                    AtxClient.tokenSlot = inputData.slot.Value;
+                }
+                dynamic result = AtxClient.ServiceImportPFXDataToToken(
+                    inputData.pkcs11, inputData.pincode,
+                    inputData.pfx, inputData.pfxPwd,
+                    inputData.label, inputData.id);
+
+                if (!result)
+                {
+                    // Read the code before the throw, since the catch only sets message and would
+                    // otherwise leave the default code.
+                    code = AtxClient.GetErrorCode();
+                    throw new Exception(AtxClient.GetErrorMessage());
+                }
+
+                code = AtxClient.GetErrorCode();
+
+                return true;
+            }
+            catch (Exception e)
+            {
+                message = Resource.NancyError;
+                message += e.Message;
+
+                return false;
+            }
+            finally
+            {
+                // Finalize runs on every path once the client exists, including after a failed
+                // import.
+                if (AtxClient != null)
+                    AtxClient.Finalize();
+
+                AtxClient = null;
+                AtxUtility = null;
+            }
+        }
+    }
+}
