@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Nancy;
-using Nancy.Conventions;
 using Nancy.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

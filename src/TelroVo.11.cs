@@ -2,8 +2,7 @@ using System;
 
 namespace EvmeZa
 {
-    using AresDTO;
-    using AresEntities.EntryResult;
+    using BrameroDTO;
     using Nancy;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;

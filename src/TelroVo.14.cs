@@ -1,6 +1,4 @@
-using Bramero.Helper;
 using BrameroDTO;
-using AtxMessage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -86,10 +84,10 @@ namespace EvmeZa
                         // or B64Cert is overwritten before every GetCertificateInfos call.
                         var certificateData = obj.GetCertificateAt(i).ToString();
 
-                        if (inputData.certFormat == (int)CertificateFormatType.HEX)
+                        if (inputData.certFormat == CERT_FMT_HEX)
                             Certificate.HexCert = certificateData;
 
-                        if (inputData.certFormat == (int)CertificateFormatType.B64)
+                        if (inputData.certFormat == CERT_FMT_BASE64)
                             Certificate.B64Cert = certificateData;
 
                         var jsonObject = new JObject();
@@ -101,11 +99,11 @@ namespace EvmeZa
                         // B64 input is passed through. For any other format calcCert stays empty.
                         switch (inputData.certFormat)
                         {
-                            case (int)CertificateFormatType.HEX:
+                            case CERT_FMT_HEX:
                                 calcCert = obj.HexStringToB64(certificateData);
                                 break;
 
-                            case (int)CertificateFormatType.B64:
+                            case CERT_FMT_BASE64:
                                 calcCert = certificateData;
                                 break;
                         }

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 using Nancy;
-using AresDTO;
+using BrameroDTO;
 using Newtonsoft.Json;
 
 namespace EvmeZa

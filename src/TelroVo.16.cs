@@ -75,11 +75,11 @@ namespace EvmeZa
                 // before GetCertificateInfos reads it.
                 switch (inputData.certFormat)
                 {
-                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_HEX:
+                    case CERT_FMT_HEX:
                         atxCert.HexCert = atxCertificate;
                         break;
 
-                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_B64:
+                    case CERT_FMT_BASE64:
                         atxCert.B64Cert = atxCertificate;
                         break;
                 }
@@ -93,11 +93,11 @@ namespace EvmeZa
                 // passed through, and any other format yields an empty string.
                 switch (inputData.certFormat)
                 {
-                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_HEX:
+                    case CERT_FMT_HEX:
                         certString = atxClient.HexStringToB64(atxCertificate);
                         break;
 
-                    case (int)EvmeZa.GlobalEnum.CERT_HEXFORMAT.CERT_HEXFORMAT_B64:
+                    case CERT_FMT_BASE64:
                         certString = atxCertificate;
                         break;
                 }

@@ -1,6 +1,5 @@
 using BrameroDTO;
 using Nancy;
-using Nancy.ModelBinding;
 using System;
 using Newtonsoft.Json.Linq;
 

@@ -1,9 +1,9 @@
 using System;
-using AresDTO;
+using BrameroDTO;
 
 namespace EvmeZa
 {
-    internal class TelroVo
+    internal partial class TelroVo
     {
         public static bool EncodeFileByCert(EncodeFileByCert inputData, out string message, out string code)
         {

@@ -6,7 +6,7 @@ namespace EvmeZa
     /// Static wrapper that creates the AtxClient and AtxUtility COM objects by ProgID for each call
     /// and releases them in finally, so no COM state is shared between requests.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// TelroVo에서 호출 실행할 TelroVoAtx.AtxClient 소프트웨어 실행 메소드 처리(자세한 내용은 TelroVoAtx.AtxClient 참조)
@@ -16,7 +16,7 @@ namespace EvmeZa
         /// <param name="message">메소드 처리에 대한 메세지 내용(성공시 메세지는 값이 없음)</param>
         /// <param name="code">메소드 처리에 대한 코드 값, 이는 GetErrorCode의 결과값을 리턴 받음</param>
         /// <returns>TelroVoAtx.AtxClient 소프트웨어가 TelroVo 에서 요청한 작업을 처리하였으면 true, 아니면 false</returns>
-        public static bool EncodeTextByCert(AresDTO.EncodeTextByCert inputData, out string envEncodedData, out string message, out string code)
+        public static bool EncodeTextByCert(BrameroDTO.EncodeTextByCert inputData, out string envEncodedData, out string message, out string code)
         {
             Type atxClientProgramType = null;
             dynamic atxClientProgram = null;

@@ -1,5 +1,4 @@
 using System;
-using EvmeZa.Util;
 using System.Security.Cryptography.X509Certificates;
 
 namespace EvmeZa
@@ -10,7 +9,7 @@ namespace EvmeZa
         /// Returns true with Base64 output on success; on failure returns false with message and
         /// code set, and envDecodedData stays empty.
         /// </summary>
-        public static bool DecodeBinaryByToken(AresDTO.DecodeBinaryByToken inputData, out string envDecodedData, out string message, out string code)
+        public static bool DecodeBinaryByToken(BrameroDTO.DecodeBinaryByToken inputData, out string envDecodedData, out string message, out string code)
         {
             System.Type atxClientType = null;
             dynamic atxClient = null;

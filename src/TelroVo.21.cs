@@ -2,7 +2,7 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         public static bool DecodeFileByToken(BrameroDTO.DecodeFileByToken inputData, out string message, out string code)
         {

@@ -6,7 +6,7 @@ namespace EvmeZa
     /// Wraps the installed COM component, resolved by ProgID at run time, so this compiles without
     /// a reference and fails only when the component is not registered.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         
         /// <summary>

@@ -12,7 +12,7 @@ namespace EvmeZa
     /// Wraps a COM client found by ProgID; each call creates its own instance and releases it
     /// before returning, so no client state is shared between requests.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// 使用签名证书/公钥证书解密客户端口令信封.

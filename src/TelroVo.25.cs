@@ -4,7 +4,7 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Encode binary data by password

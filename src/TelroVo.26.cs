@@ -2,14 +2,14 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Returns true only when the component reports success; on failure, message carries the
         /// component's text or a general error prefix plus the exception text, and code keeps the
         /// default unless the component supplied one.
         /// </summary>
-        public static bool EncodeTextByPwd(AresDTO.EncodeTextByPwd inputData, out string envEncodedData, out string message, out string code)
+        public static bool EncodeTextByPwd(BrameroDTO.EncodeTextByPwd inputData, out string envEncodedData, out string message, out string code)
         {
             Type objClient = null;
             dynamic objC = null;

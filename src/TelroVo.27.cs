@@ -1,4 +1,4 @@
-using AresDTO;
+using BrameroDTO;
 using NLog;
 using System;
 

@@ -4,7 +4,7 @@ namespace EvmeZa
 {
     partial class TelroVo
     {
-        public static bool ReadFile(AresDTO.ReadTextFile inputData, out string fileContent, out string message, out string code)
+        public static bool ReadFile(BrameroDTO.ReadTextFile inputData, out string fileContent, out string message, out string code)
         {
             Type AtxClientType = null;
             dynamic AtxClient = null;

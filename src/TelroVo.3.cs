@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         public static bool GetHandleInfo(BrameroDTO.GetHandleInfo inputData, out JArray certHandlerInfoArray, out string message, out string code)
         {

@@ -1,9 +1,9 @@
 using System;
-using AresDTO;
+using BrameroDTO;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         public static bool WriteFile(WriteBinaryFile inputData, out string message, out string code)
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         public static bool WriteFile(BrameroDTO.WriteTextFile inputData, out string message, out string code)
         {

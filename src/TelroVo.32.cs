@@ -6,7 +6,7 @@ namespace EvmeZa
     /// Static wrapper around the installed COM signing component; each call creates and releases
     /// its own component instances.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Function yang digunakan untuk menandatangani dengan format PKCS#7-IETF
@@ -15,7 +15,7 @@ namespace EvmeZa
         /// <param name="p7SignedData">Variabel untuk menampung hasil p7</param>
         /// <param name="message">Variabel untuk menampung pesan kesalahan</param>
         /// <param name="code">Variabel untuk menampung kode kesalahan</param>
-        public static bool EncodeP7(AresDTO.EncodeP7 inputData, out string p7SignedData, out string message, out string code)
+        public static bool EncodeP7(BrameroDTO.EncodeP7 inputData, out string p7SignedData, out string message, out string code)
         {
             Type AtxClientType = null;
             dynamic AtxClient = null;

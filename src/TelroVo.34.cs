@@ -8,7 +8,7 @@ namespace EvmeZa
         /// Checks a signed message through the installed COM component; returns true only when the
         /// component accepts it, and reports failures through message and code instead of throwing.
         /// </summary>
-        public static bool VerifyP7(AresDTO.VerifyP7 inputData, out string message, out string code)
+        public static bool VerifyP7(BrameroDTO.VerifyP7 inputData, out string message, out string code)
         {
             Type oType = null;
             dynamic oObj = null;
@@ -62,7 +62,7 @@ namespace EvmeZa
         }
 
 
-        public static bool DigestData(AresDTO.DigestData inputData, out string hashValue, out string message, out string code)
+        public static bool DigestData(BrameroDTO.DigestData inputData, out string hashValue, out string message, out string code)
         {
             Type oType = null;
             dynamic oObj = null;

@@ -3,7 +3,7 @@ using BrameroDTO;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
 
         // merge p7k enc

@@ -1,4 +1,4 @@
-using AresDTO;
+using BrameroDTO;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -11,7 +11,7 @@ namespace EvmeZa
         /// Returns true only when a certificate yields a protect code; on every false path message
         /// (and sometimes code) carries the reason, and atr is set once exactly one card is found.
         /// </summary>
-        public static bool Protect(AresDTO.Protect inputData, out string atr, out string protectCode, out string message,out string code)
+        public static bool Protect(BrameroDTO.Protect inputData, out string atr, out string protectCode, out string message,out string code)
         {
             Type AtxClientObj = null;
             dynamic AtxClient = null;
@@ -85,7 +85,7 @@ namespace EvmeZa
                         // toBeSignedMsg is hashed with SHA1 as the protect code.
                         if (!DetectCA(cert, out toBeSignedMsg))
                         {
-                            protectCode = AresUtility.SHA1(toBeSignedMsg);
+                            protectCode = BrameroUtility.SHA1(toBeSignedMsg);
                             code = Resource.Atx_DEFAULT;
                             return true;
                         }

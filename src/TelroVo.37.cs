@@ -7,7 +7,7 @@ namespace EvmeZa
         /// <summary>
         /// 카드리더기 삽입시
         /// </summary>
-		public static bool WaitForInsertByCardID(AresDTO.WaitForInsertByCardID inputData, out bool rv, out string message, out string code)
+		public static bool WaitForInsertByCardID(BrameroDTO.WaitForInsertByCardID inputData, out bool rv, out string message, out string code)
 		{
 			// Return contract: the bool reports whether the check ran to a verdict; rv carries the
 			// verdict. A missing reader or an ID mismatch still returns true with rv false and
@@ -68,8 +68,8 @@ namespace EvmeZa
 						obj.Finalize();
 						var vid = obj.GetCardID();
 						// The protection code is compared against the SHA1 of the card ID, so
-						// inputData.protectCode must be in the same form AresUtility.SHA1 returns.
-						if (AresUtility.SHA1(vid).Equals(inputData.protectCode))
+						// inputData.protectCode must be in the same form BrameroUtility.SHA1 returns.
+						if (BrameroUtility.SHA1(vid).Equals(inputData.protectCode))
 						{
 							// vid comparison success
 							rv = true;

@@ -1,4 +1,3 @@
-using EvmeZa.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -40,15 +39,15 @@ namespace EvmeZa
                 //cardVersion
                 if (AtxClient.GetHCACardVersion().Replace("\x00", "").Replace("\x01", "") == "") throw new Exception(Resource.NotHCACard);
                 // Success code and function name are added first so they lead the JSON object.
-                HCAInfoJObj.Add(Nancy.MessageResource.Schema.code.ToString(), Resource.Atx_DEFAULT);
-                HCAInfoJObj.Add(Nancy.MessageResource.Schema.funcName.ToString(), "HCAGetCardInfo");
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.cardVersion.ToString(), AtxClient.GetHCACardVersion().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.cardType.ToString(), AtxClient.GetHCACardType().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.cardSN.ToString(), AtxClient.GetHCACardSN().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.issueDate.ToString(), AtxClient.GetHCAIssueDate().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.beginDate.ToString(), AtxClient.GetHCABeginDate().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.endDate.ToString(), AtxClient.GetHCAEndDate().Replace("\x00", "").Replace("\x01", "")));
-                HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.keySize.ToString(), AtxClient.GetHCACardKeySize().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(MessageResource.Schema.code.ToString(), Resource.Atx_DEFAULT);
+                HCAInfoJObj.Add(MessageResource.Schema.funcName.ToString(), "HCAGetCardInfo");
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.cardVersion.ToString(), AtxClient.GetHCACardVersion().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.cardType.ToString(), AtxClient.GetHCACardType().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.cardSN.ToString(), AtxClient.GetHCACardSN().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.issueDate.ToString(), AtxClient.GetHCAIssueDate().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.beginDate.ToString(), AtxClient.GetHCABeginDate().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.endDate.ToString(), AtxClient.GetHCAEndDate().Replace("\x00", "").Replace("\x01", "")));
+                HCAInfoJObj.Add(new JProperty(MessageResource.HCA.keySize.ToString(), AtxClient.GetHCACardKeySize().Replace("\x00", "").Replace("\x01", "")));
                 // Switches on the raw card type, without stripping. A padded value such as "0\x00"
                 // matches no case and yields only the common fields.
                 switch (AtxClient.GetHCACardType())
@@ -56,23 +55,23 @@ namespace EvmeZa
 
                     // Type "0" adds the hospital fields.
                     case "0":
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalID.ToString(), AtxClient.GetHCAHospitalID().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalName.ToString(), AtxClient.GetHCAHospitalName().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalCardSequenceNumber.ToString(), AtxClient.GetHCAHospitalCardSequenceNumber().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalType1.ToString(), AtxClient.GetHCAHospitalType1().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalType2.ToString(), AtxClient.GetHCAHospitalType2().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalAddress.ToString(), AtxClient.GetHCAHospitalAddress().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalTel.ToString(), AtxClient.GetHCAHospitalTel().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.hospitalOwner.ToString(), AtxClient.GetHCAHospitalOwner().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalID.ToString(), AtxClient.GetHCAHospitalID().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalName.ToString(), AtxClient.GetHCAHospitalName().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalCardSequenceNumber.ToString(), AtxClient.GetHCAHospitalCardSequenceNumber().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalType1.ToString(), AtxClient.GetHCAHospitalType1().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalType2.ToString(), AtxClient.GetHCAHospitalType2().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalAddress.ToString(), AtxClient.GetHCAHospitalAddress().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalTel.ToString(), AtxClient.GetHCAHospitalTel().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.hospitalOwner.ToString(), AtxClient.GetHCAHospitalOwner().Replace("\x00", "").Replace("\x01", "")));
                         break;
                     // Type "1" adds the personal fields.
                     case "1":
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personCHTName.ToString(), AtxClient.GetHCAPersonCHTName().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personENGName.ToString(), AtxClient.GetHCAPersonENGName().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personSEX.ToString(), AtxClient.GetHCAPersonSEX().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personBirthday.ToString(), AtxClient.GetHCAPersonBirthday().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personID.ToString(), AtxClient.GetHCAPersonID().Replace("\x00", "").Replace("\x01", "")));
-                        HCAInfoJObj.Add(new JProperty(Nancy.MessageResource.HCA.personType.ToString(), AtxClient.GetHCAPersonType().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personCHTName.ToString(), AtxClient.GetHCAPersonCHTName().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personENGName.ToString(), AtxClient.GetHCAPersonENGName().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personSEX.ToString(), AtxClient.GetHCAPersonSEX().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personBirthday.ToString(), AtxClient.GetHCAPersonBirthday().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personID.ToString(), AtxClient.GetHCAPersonID().Replace("\x00", "").Replace("\x01", "")));
+                        HCAInfoJObj.Add(new JProperty(MessageResource.HCA.personType.ToString(), AtxClient.GetHCAPersonType().Replace("\x00", "").Replace("\x01", "")));
                         break;
                     default:
                         break;

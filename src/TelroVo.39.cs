@@ -7,7 +7,7 @@ namespace EvmeZa
     /// Reads the health insurance card through a COM component found by ProgID, so the reader
     /// software must be registered on the machine for any call to work.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Returns true with the card fields in the JObject, or false with message set; code keeps

@@ -7,7 +7,7 @@ namespace EvmeZa {
 		/// This class take care on binding our asxAtx Object
 		/// We will call the Ax and his method to get a valid signature and Certificate
 		/// </summary>
-		public static Boolean SignData(AresDTO.SignData inputData,
+		public static Boolean SignData(BrameroDTO.SignData inputData,
 									   out String signature,
 									   out String certificate,
 									   out JObject certInfoObject,

@@ -2,14 +2,14 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Returns true only when the component reports success; on any failure message holds the
         /// NancyError prefix plus the exception text, and code keeps whichever value was last
         /// assigned.
         /// </summary>
-        public static Boolean ImportPFXToToken(AresDTO.ImportPFXToToken inputData, out String message, out String code)
+        public static Boolean ImportPFXToToken(BrameroDTO.ImportPFXToToken inputData, out String message, out String code)
         {
             Type AtxClientObject = null;
             dynamic AtxClient = null;

@@ -1,5 +1,5 @@
 using System;
-using AresDTO;
+using BrameroDTO;
 using Scripting;
 using Newtonsoft.Json;
 using Nancy;
@@ -10,14 +10,14 @@ namespace EvmeZa
     /// Imports a PFX bundle into a token through installed COM components, returning false with a
     /// prefixed message on any failure.
     /// </summary>
-    class TelroVo
+    partial class TelroVo
     {
         /// <summary>
         /// Import PFX to token ATX2
         /// </summary>
         /// <param name="inputData">PFX and token information</param>
         /// <param name="message">The message</param>
-        private static bool ImportPFXToToken2(AresDTO.ImportPFXToToken inputData, out String message, out String code)
+        private static bool ImportPFXToToken2(BrameroDTO.ImportPFXToToken inputData, out String message, out String code)
         {
             Type atxClientType = null;
             dynamic atxClient = null;

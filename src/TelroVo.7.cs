@@ -1,7 +1,7 @@
 using System;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Runtime.CompilerServices;
-using AresDTO;
+using BrameroDTO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

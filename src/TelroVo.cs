@@ -2,7 +2,7 @@ using System;
 
 namespace EvmeZa
 {
-    class TelroVo
+    partial class TelroVo
     {
         public TelroVo()
         {

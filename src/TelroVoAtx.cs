@@ -1,9 +1,7 @@
 using Nancy;
-using Nancy.ModelBinding;
 using System;
 using Topshelf;
 using Nancy.Hosting.Self;
-using Nancy.Json;
 using BrameroDTO;
 
 namespace EvmeZa

@@ -1,0 +1,41 @@
+using System;
+using System.Net;
+using System.Text;
+using Nancy.Hosting.Self;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EvmeZa.Tests
+{
+    /// <summary>Starts the service as Program.cs joins it, once for every test class.</summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        private readonly BrameroService service = new BrameroService(new NancyHost(new Uri(Resource.Url)));
+
+        public ServiceFixture()
+        {
+            service.Start();
+        }
+
+        public void Dispose()
+        {
+            service.Stop();
+        }
+
+        public static string Send(string method, string path, string body = null)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                return method == "GET" ? client.DownloadString(Resource.Url + path) : client.UploadString(Resource.Url + path, body);
+        }
+
+        public static JObject Post(string route, object request)
+        {
+            return JObject.Parse(Send("POST", route + "/", JObject.FromObject(request).ToString()));
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
