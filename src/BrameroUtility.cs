@@ -106,6 +106,24 @@ namespace EvmeZa
         }
 
         /// <summary>
+        /// The COM class of a ProgID. Where this runtime has no COM activation, the class of the same full name
+        /// in the assembly that the ProgID's first part names, beside the program; null where there is none.
+        /// </summary>
+        /// <param name="progID"></param>
+        /// <returns></returns>
+        internal static Type GetTypeFromProgID(String progID)
+        {
+            try
+            {
+                return Type.GetTypeFromProgID(progID);
+            }
+            catch (NotImplementedException)
+            {
+                return Type.GetType(progID + ", " + progID.Split('.')[0]);
+            }
+        }
+
+        /// <summary>
         /// MultiByte轉換成WideChar 
         /// </summary>
         /// <param name="data"></param>
@@ -117,7 +135,7 @@ namespace EvmeZa
             dynamic AtxUtility = null;
             try
             {
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 AtxUtility = Activator.CreateInstance(type);
                 if (codepage.HasValue)
                     AtxUtility.codepage = codepage;
@@ -142,7 +160,7 @@ namespace EvmeZa
             dynamic AtxUtility = null;
             try
             {
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 AtxUtility = Activator.CreateInstance(type);
                 if (codepage.HasValue)
                     AtxUtility.codepage = codepage;

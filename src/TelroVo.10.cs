@@ -41,7 +41,7 @@ namespace EvmeZa
             try
             {
                 // ATX Client 생성
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 // GetTypeFromProgID returns null rather than throwing when the ProgID is not
                 // registered, so each type and instance is checked and turned into an exception
@@ -56,7 +56,7 @@ namespace EvmeZa
 
 
                 // ATX Certificate 생성
-                atxCertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
 
                 if (atxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
@@ -68,7 +68,7 @@ namespace EvmeZa
 
 
                 // ATX Utility 생성
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 
                 if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);

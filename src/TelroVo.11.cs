@@ -26,7 +26,7 @@ namespace EvmeZa
             try
             {
                 //申明服务对象
-                Type type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                Type type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 std = Activator.CreateInstance(type); //创建实例
@@ -34,7 +34,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxClientNullError);
 
                 //申明服务对象
-                Type type1 = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                Type type1 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (type1 == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 stu = Activator.CreateInstance(type1); //创建实例
@@ -42,7 +42,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //申明服务对象
-                Type type2 = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                Type type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (type2 == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 stul = Activator.CreateInstance(type2); //创建实例

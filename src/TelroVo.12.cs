@@ -32,7 +32,7 @@ namespace EvmeZa
             {
                 #region 啟動OCX元件
                 //取AtxClient.ocx類別註冊資料put into Type Structure
-                atxClientProgID = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 // A null type means the ProgID is not registered on this machine, so it is
                 // reported before CreateInstance is attempted.
                 if (atxClientProgID == null) throw new Exception(Resource.GetAtxClientNullError);
@@ -41,7 +41,7 @@ namespace EvmeZa
                 if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
 
                 //取AtxCert.ocx類別註冊資料put into Type Structure
-                atxCertProgID = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxCertProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if(atxCertProgID == null) throw new Exception(Resource.GetAtxCertificateNullError);
                 atxCert = Activator.CreateInstance(atxCertProgID);
 
@@ -49,7 +49,7 @@ namespace EvmeZa
 
 
                 //取AtxUtility.ocx類別註冊資料put into Type Structure
-                utilProgID = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                utilProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (utilProgID == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 util = Activator.CreateInstance(utilProgID);
 

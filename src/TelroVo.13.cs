@@ -42,7 +42,7 @@ namespace EvmeZa
             try
             {
                 // creating token object
-                atxclientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxclientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 // validate token initialized 
                 if (atxclientType == null)
@@ -64,7 +64,7 @@ namespace EvmeZa
                 }
 
                 // creating certifcate object
-                atxcertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxcertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
 
                 // validate certifcate initialized 
                 if (atxcertificateType == null)
@@ -84,7 +84,7 @@ namespace EvmeZa
                 }
 
                 // creating utility object 
-                atxutilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxutilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 
                 // validate utility initialized 
                 if (atxutilityType == null)

@@ -34,7 +34,7 @@ namespace EvmeZa
             try
             {
 
-                AtxClient = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 obj = Activator.CreateInstance(AtxClient);
@@ -42,7 +42,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxClientNullError);
 
 
-                AtxCertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                AtxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (AtxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 Certificate = Activator.CreateInstance(AtxCertificateType);
@@ -51,7 +51,7 @@ namespace EvmeZa
 
 
 
-                AtxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                AtxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (AtxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 AtxUtility = Activator.CreateInstance(AtxUtilityType);

@@ -26,7 +26,7 @@ namespace EvmeZa
             {
                 // Each component is looked up by ProgID; a null type means it is not registered on
                 // this machine.
-                Type atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                Type atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
@@ -34,7 +34,7 @@ namespace EvmeZa
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                Type atxCertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                Type atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (atxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
@@ -42,7 +42,7 @@ namespace EvmeZa
                 if (atxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
-                Type atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                Type atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 

@@ -24,7 +24,7 @@ namespace EvmeZa
 
             try
             {
-                ObjType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                ObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 if (null == ObjType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
@@ -34,7 +34,7 @@ namespace EvmeZa
                 if (null == atxClient)
                     throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
 
-                objCertType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                objCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
 
                 if (null == objCertType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
@@ -44,7 +44,7 @@ namespace EvmeZa
                 if (null == atxCert)
                     throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
 
-                objAtxUtilityType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                objAtxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 
                 if (null == objAtxUtilityType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxUtilityNullError);

@@ -33,7 +33,7 @@ namespace EvmeZa
             {
                 //一.初始化設定
                 //A. 建立AtxCertificate介面
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (type == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 atxLib = Activator.CreateInstance(type);
@@ -42,7 +42,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //B. 建立AtxUtility介面
-                typeAtxUtility = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                typeAtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (typeAtxUtility == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
@@ -113,7 +113,7 @@ namespace EvmeZa
             {
                 //一.初始化設定
                 //A. 建立AtxClient介面
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
@@ -125,7 +125,7 @@ namespace EvmeZa
                 }
 
                 //B. 建立AtxUtility介面
-                typeAtxUtility = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                typeAtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (typeAtxUtility == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);

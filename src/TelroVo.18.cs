@@ -13,7 +13,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                classType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                classType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (classType == null) { throw new Exception(Resource.GetAtxClientNullError); }
                 //实例化类               
                 obj = Activator.CreateInstance(classType);

@@ -35,7 +35,7 @@ namespace EvmeZa
             try
             {
                 //TelroVoAtx.AtxClient 에 요청한 작업을 처리하기 위한 DLL 프로그램을 Com 형태로 불러옴
-                atxClientProgramType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientProgramType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 //불러오려는 Com 형태의 DLL이 없을 경우
                 if (atxClientProgramType == null) throw new Exception(Resource.GetAtxClientNullError);
@@ -47,7 +47,7 @@ namespace EvmeZa
                 if ((atxClientProgram == null)) throw new Exception(Resource.GetAtxClientNullError);
 
                 //TelroVoAtx.AtxUtility 에 요청한 작업을 처리하기 위한 DLL 프로그램을 Com 형태로 불러옴
-                telroVoAtxUtilityProgramType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                telroVoAtxUtilityProgramType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 
                 //불러오려는 Com 형태의 DLL이 없을 경우
                 if (telroVoAtxUtilityProgramType == null) throw new Exception(Resource.GetAtxUtilityNullError);

@@ -74,7 +74,7 @@ namespace EvmeZa
             {
                 // The client is created by ProgID through late binding; a missing registration
                 // gives a null type, which is turned into the GetAtxClientNullError exception.
-                AtxType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);

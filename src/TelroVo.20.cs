@@ -24,7 +24,7 @@ namespace EvmeZa
             {
                 // Both COM objects are resolved by ProgID at run time, so a missing registration
                 // surfaces as a null type rather than a load failure.
-                atxClientType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 // --- checking result
                 if (atxClientType == (System.Type)null) throw new System.Exception(Resource.GetAtxClientNullError);
                 atxClient = System.Activator.CreateInstance(atxClientType);
@@ -32,7 +32,7 @@ namespace EvmeZa
                 // --- validate var
                 if (atxClient == null) throw new System.Exception(Resource.GetAtxClientNullError);
 
-                atxUtilityType = System.Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 // --- checking result
                 if (atxUtilityType == (System.Type)null) throw new System.Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = System.Activator.CreateInstance(atxUtilityType);

@@ -13,7 +13,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                type0 = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type0 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type0 == null) throw new Exception(Resource.GetAtxClientNullError);
                 AtxClientObject = Activator.CreateInstance(type0);
 
@@ -61,7 +61,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                type0 = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type0 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type0 == null) throw new Exception(Resource.GetAtxClientNullError);
                 AtxClientObject = Activator.CreateInstance(type0);
 

@@ -30,7 +30,7 @@ namespace EvmeZa
             {
                 // A ProgID lookup returns null when the component is not registered, so a missing
                 // installation shows up as this error rather than a COM exception.
-                Bramero_ATXType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                Bramero_ATXType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (Bramero_ATXType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
@@ -42,7 +42,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxClientNullError);
 
 
-                BrameroUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                BrameroUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (BrameroUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 

@@ -24,13 +24,13 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                t = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if(t == null) throw new Exception(Resource.GetAtxClientNullError);
 
                 _atxClientPkcs7 = Activator.CreateInstance(t);
                 if (_atxClientPkcs7 == null) throw new Exception(Resource.GetAtxClientNullError);
 
-                u = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                u = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (u == null) throw new Exception(Resource.GetAtxUtilityNullError);
 
                 _atxUtilityPkcs7 = Activator.CreateInstance(u);

@@ -38,7 +38,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                t = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (t == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(t);
@@ -117,7 +117,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                t = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (t == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 

@@ -21,14 +21,14 @@ namespace EvmeZa
             try
             {
                 // A null type means the ProgID is not registered on this machine.
-                Type AtxClient = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                Type AtxClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(AtxClient);
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                Type AtxUtility = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                Type AtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (AtxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = Activator.CreateInstance(AtxUtility);

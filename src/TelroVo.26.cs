@@ -22,12 +22,12 @@ namespace EvmeZa
             {
                 // The component is resolved by ProgID at run time, so a missing registration
                 // surfaces as a null type and is turned into the general error path.
-                objClient = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                objClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (objClient == null) throw new Exception(Resource.GetAtxClientNullError);
                 objC = Activator.CreateInstance(objClient);
                 if (objC == null) throw new Exception(Resource.GetAtxClientNullError);
                
-                objUtility = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                objUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (objUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 objU = Activator.CreateInstance(objUtility);
                 if (objU == null) throw new Exception(Resource.GetAtxUtilityNullError);

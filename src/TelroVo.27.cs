@@ -28,11 +28,11 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                atxType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxType == null) { throw new Exception(Resource.GetAtxClientNullError); }
                 atxClient = Activator.CreateInstance(atxType);
                 if (atxClient == null) { throw new Exception(Resource.GetAtxClientNullError); }
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
                 _atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (_atxUtility == null) { throw new Exception(Resource.GetAtxUtilityNullError); }

@@ -24,7 +24,7 @@ namespace EvmeZa
 
             try
             {
-                aTXCOMType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                aTXCOMType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 if (aTXCOMType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
@@ -85,7 +85,7 @@ namespace EvmeZa
 
             try
             {
-                aTXCOMType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                aTXCOMType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 if (aTXCOMType == null)
                     throw new Exception(Resource.GetAtxClientNullError);

@@ -14,7 +14,7 @@ namespace EvmeZa
 
             try
             {
-                AtxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 

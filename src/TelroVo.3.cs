@@ -19,7 +19,7 @@ namespace EvmeZa
             try
             {
                 // Returns null when the ProgID is not registered on this machine.
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);

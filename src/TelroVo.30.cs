@@ -13,13 +13,13 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                Type ObjType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                Type ObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (ObjType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 obj = Activator.CreateInstance(ObjType);
                 if (obj == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                Type utilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                Type utilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (utilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = Activator.CreateInstance(utilityType);

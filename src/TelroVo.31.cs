@@ -12,11 +12,11 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                var atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                var atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
-                var atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                var atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);

@@ -30,7 +30,7 @@ namespace EvmeZa
             try
             {
                 // A null type here means the ProgID is not registered on this machine.
-                AtxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
@@ -41,7 +41,7 @@ namespace EvmeZa
 
 
                 // Activate library AtxUtilityType
-                AtxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                AtxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (AtxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 

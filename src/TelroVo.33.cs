@@ -32,17 +32,19 @@ namespace EvmeZa
             try
             {
                 #region 載入元件
-                atxClientComType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientComType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientComType == null) throw new Exception(Resource.GetAtxClientNullError);
                 atxClientCom = Activator.CreateInstance(atxClientComType);
                 if (atxClientCom == null) throw new Exception(Resource.GetAtxClientNullError);
 
-                atxUtilityComType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityComType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityComType == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtilityCom = Activator.CreateInstance(atxUtilityComType);
                 if (atxUtilityCom == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 #endregion
 
+                if (inputData.codePage.HasValue)
+                    atxClientCom.codepage = (int)inputData.codePage;
                 dynamic isSuccess = atxClientCom.DecodeP7(inputData.p7, inputData.p7Format.ToString());
                 #region 執行
                 if (!isSuccess)
@@ -52,8 +54,8 @@ namespace EvmeZa
                     return false;
                 }
                 #region 取出 原文 & 轉成內碼明文格式
-                // When a code page is given the wide-character form of the content is returned,
-                // otherwise the raw content; the code page value itself is never passed here.
+                // When a code page is given the wide-character form of the content in that code page is
+                // returned, otherwise the raw content.
                 if (!inputData.codePage.HasValue)
                 {
                     content = atxClientCom.content;

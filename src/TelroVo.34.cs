@@ -18,7 +18,7 @@ namespace EvmeZa
 
             try
             {
-                oType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                oType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (oType == null) { throw new Exception(Resource.GetAtxClientNullError); }
 
                 oObj = Activator.CreateInstance(oType);
@@ -73,7 +73,7 @@ namespace EvmeZa
 
             try
             {
-                oType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                oType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (oType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
 
                 oObj = Activator.CreateInstance(oType);

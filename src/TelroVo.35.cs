@@ -17,7 +17,7 @@ namespace EvmeZa
             try
             {
                 //  instantiate the object (this is one "assumption")
-                comObjType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                comObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 //  check for null type
                 //  if it's null, means this object has not been registered
@@ -81,7 +81,7 @@ namespace EvmeZa
             try
             {
                 //  instantiate the object (this is one "assumption")
-                comObjType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                comObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
                 //  check for null type
                 //  if it's null, means this object has not been registered

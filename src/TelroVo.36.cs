@@ -22,7 +22,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                AtxClientObj = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClientObj = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClientObj == null) throw new Exception(Resource.GetAtxClientNullError);
                 AtxClient = Activator.CreateInstance(AtxClientObj);
                 if (AtxClient == null) throw new Exception(Resource.GetAtxClientNullError);

@@ -22,7 +22,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
 			try
 			{
-				type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+				type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 				if (type == null)
 				{
 					throw new Exception(Resource.GetAtxClientNullError);
@@ -32,7 +32,7 @@ namespace EvmeZa
 				{
 					throw new Exception(Resource.GetAtxClientNullError);
 				}
-                type2 = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (type2 == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);

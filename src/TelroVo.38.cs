@@ -21,7 +21,7 @@ namespace EvmeZa
             HCAInfoJObj = new JObject();
             try
             {
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null) throw new Exception(Resource.GetAtxClientNullError);
                 AtxClient = Activator.CreateInstance(type);
                 if (AtxClient == null) throw new Exception(Resource.GetAtxClientNullError);

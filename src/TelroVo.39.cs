@@ -26,7 +26,7 @@ namespace EvmeZa
 
             try
             {
-                atxWebClass = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxWebClass = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxWebClass == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);

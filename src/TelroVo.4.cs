@@ -33,7 +33,7 @@ namespace EvmeZa {
 
 			try {
 				// Get the client control from environment.
-				asxAtxDocControl = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+				asxAtxDocControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 				// A null type means the ProgID is not registered on this machine, so signing
 				// cannot proceed.
 				if (asxAtxDocControl == null) {
@@ -46,7 +46,7 @@ namespace EvmeZa {
 				}
 
 				// Get the certificate control from environment.
-				asxAtxCertControl = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+				asxAtxCertControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
 				if (asxAtxCertControl == null) {
 					throw new Exception(Resource.GetAtxCertificateNullError);
 				}
@@ -57,7 +57,7 @@ namespace EvmeZa {
 				}
 
 				// Check if the utility control is loaded
-				asxAtxUtilityControl = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+				asxAtxUtilityControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 				if (asxAtxUtilityControl == null) {
 					throw new Exception(Resource.GetAtxUtilityNullError);
 				}

@@ -21,14 +21,14 @@ namespace EvmeZa
 
             try
             {
-                AtxClientObject = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClientObject = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (AtxClientObject == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 AtxClient = Activator.CreateInstance(AtxClientObject);
                 if (AtxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                AtxUtilityObject = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                AtxUtilityObject = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (AtxUtilityObject == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 AtxUtility = Activator.CreateInstance(AtxUtilityObject);

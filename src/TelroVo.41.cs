@@ -30,7 +30,7 @@ namespace EvmeZa
             {
                 // Each COM type and instance is checked for null so a missing registration
                 // surfaces as a readable message instead of a null dereference later.
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
@@ -40,7 +40,7 @@ namespace EvmeZa
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);

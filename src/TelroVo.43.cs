@@ -83,7 +83,7 @@ namespace EvmeZa
             try
             {
                 // A null type means the COM class is not registered on this machine.
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(atxClientType);
@@ -132,7 +132,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(atxClientType);

@@ -32,19 +32,19 @@ namespace EvmeZa
             {
                 //Create the object
                 //建立 atx client 物件
-                AtxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                AtxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 // Type.GetTypeFromProgID returns null when the ProgID is not registered, so each
                 // missing component is reported with its own error.
                 if (AtxClientType == null) { throw new Exception(Resource.GetAtxClientNullError); }
                 AtxClientObject = Activator.CreateInstance(AtxClientType);
                 if (AtxClientObject == null) { throw new Exception(Resource.GetAtxClientNullError); }
                 //建立 atx certificate 物件
-                AtxCertType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                AtxCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (AtxCertType == null) { throw new Exception(Resource.GetAtxCertificateNullError); }
                 AtxCertObject = Activator.CreateInstance(AtxCertType);
                 if (AtxCertObject == null) { throw new Exception(Resource.GetAtxCertificateNullError); }
                 //建立 atx utility 物件
-                UtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                UtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (UtilityType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
                 AtxUtilityObject = Activator.CreateInstance(UtilityType);
                 if (AtxUtilityObject == null) { throw new Exception(Resource.GetAtxUtilityNullError); }

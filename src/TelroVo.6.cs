@@ -31,7 +31,7 @@ namespace EvmeZa
             try
             {
                 //實體化 AtxClient
-                TypeAtxClient = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                TypeAtxClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (TypeAtxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
@@ -42,7 +42,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxClientNullError);
 
                 //實體化 AtxCertificate
-                TypeAtxCertificate = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                TypeAtxCertificate = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (TypeAtxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 objAccount_AtxCert = Activator.CreateInstance(TypeAtxCertificate);
@@ -50,7 +50,7 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //實體化 AtxUtility
-                TypeAtxClient2 = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                TypeAtxClient2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (TypeAtxClient2 == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 

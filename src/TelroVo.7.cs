@@ -36,7 +36,7 @@ namespace EvmeZa
                 // The three objects are resolved by ProgID at run time, so a missing or
                 // unregistered component shows up as a null type and becomes an exception with its
                 // own resource message.
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
@@ -46,7 +46,7 @@ namespace EvmeZa
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                type2 = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (type2 == null)
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
@@ -56,7 +56,7 @@ namespace EvmeZa
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 }
-                type3 = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                type3 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (type3 == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);

@@ -34,21 +34,21 @@ namespace EvmeZa
 
             try
             {
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                atxCertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (atxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 atxCertificate = Activator.CreateInstance(atxCertificateType);
                 if (atxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = Activator.CreateInstance(atxUtilityType);

@@ -31,7 +31,7 @@ namespace EvmeZa
                 // Looked up by ProgID at run time, so these objects exist only where the component
                 // is registered; a null type or instance becomes an exception and ends up in
                 // message.
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
@@ -41,7 +41,7 @@ namespace EvmeZa
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                atxCertificateType = Type.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (atxCertificateType == null)
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
@@ -51,7 +51,7 @@ namespace EvmeZa
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 }
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);

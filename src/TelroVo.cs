@@ -22,7 +22,7 @@ namespace EvmeZa
 
             try
             {
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null) throw new Exception(Resource.GetAtxClientNullError);
                 obj = Activator.CreateInstance(type);
                 if (obj == null) throw new Exception(Resource.GetAtxClientNullError);
@@ -62,7 +62,7 @@ namespace EvmeZa
 
             try
             {
-                type = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (type == null) throw new Exception(Resource.GetAtxClientNullError);
                 obj = Activator.CreateInstance(type);
                 if (obj == null) throw new Exception(Resource.GetAtxClientNullError);

@@ -18,12 +18,12 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                atxClientType = Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
                 atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
 
-                atxUtilityType = Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);

@@ -22,7 +22,7 @@ namespace EvmeZa
             message = "";
             code = Resource.NancyCodeDefault;
             try {
-                t = System.Type.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 if (t == null) throw new Exception(Resource.GetAtxClientNullError);
                 x = Activator.CreateInstance(t);
                 if (x == null) throw new Exception(Resource.GetAtxClientNullError);
@@ -76,7 +76,7 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                t = System.Type.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (t == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 x = Activator.CreateInstance(t);
                 if (x == null) throw new Exception(Resource.GetAtxUtilityNullError);

@@ -28,6 +28,17 @@ namespace EvmeZa.Tests
                 return method == "GET" ? client.DownloadString(Resource.Url + path) : client.UploadString(Resource.Url + path, body);
         }
 
+        /// <summary>The path of a file under tests/data.</summary>
+        public static string Data(string name)
+        {
+            return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+        }
+
+        public static string Base64(string name)
+        {
+            return Convert.ToBase64String(System.IO.File.ReadAllBytes(Data(name)));
+        }
+
         public static JObject Post(string route, object request)
         {
             return JObject.Parse(Send("POST", route + "/", JObject.FromObject(request).ToString()));
