@@ -121,7 +121,7 @@ namespace EvmeZa
                             // Each entry of certificates is one slot, holding comma-separated
                             // Base64 DER certificates; a slot with no entries still yields an
                             // item, with an empty subjects array.
-                            string[] subjects = certificates[i].ToString().Split(',');
+                            string[] subjects = certificates[i].ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                             JArray arrSubjects = new JArray();
                             foreach (string subject in subjects)
                             {

@@ -16,21 +16,6 @@ namespace EvmeZa.Tests
     {
         private const string Ticket = "ticket 中文";
 
-        private static JObject Ok(string route, object request)
-        {
-            JObject answer = Post(route, request);
-            Assert.True(Resource.Atx_DEFAULT == (string)answer["code"], answer.ToString());
-            return answer;
-        }
-
-        private static JObject Refused(string route, object request, string message)
-        {
-            JObject answer = Post(route, request);
-            Assert.NotEqual(Resource.Atx_DEFAULT, (string)answer["code"]);
-            Assert.Contains(message, (string)answer["errorMessage"]);
-            return answer;
-        }
-
         private static object Pfx(string route, string user, object fields)
         {
             JObject request = JObject.FromObject(fields);

@@ -43,6 +43,22 @@ namespace EvmeZa.Tests
         {
             return JObject.Parse(Send("POST", route + "/", JObject.FromObject(request).ToString()));
         }
+
+        /// <summary>Posts a request that must succeed.</summary>
+        public static JObject Ok(string route, object request)
+        {
+            JObject answer = Post(route, request);
+            Assert.True(Resource.Atx_DEFAULT == (string)answer["code"], answer.ToString());
+            return answer;
+        }
+
+        /// <summary>Posts a request that must be refused with the message.</summary>
+        public static void Refused(string route, object request, string message)
+        {
+            JObject answer = Post(route, request);
+            Assert.NotEqual(Resource.Atx_DEFAULT, (string)answer["code"]);
+            Assert.Contains(message, (string)answer["errorMessage"]);
+        }
     }
 
     [CollectionDefinition("service")]

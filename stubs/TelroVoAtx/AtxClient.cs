@@ -36,12 +36,6 @@ namespace TelroVoAtx
         /// <summary>The content of the last decoded PKCS#7 as text in the code page.</summary>
         public string contentToWideChar => Binary.GetEncoding(codePageValue).GetString(contentBytes);
 
-        /// <summary>Releases what the client holds.</summary>
-        public void Finalize()
-        {
-            contentBytes = new byte[0];
-        }
-
         public string GetErrorCode() => errorCode;
 
         public string GetErrorMessage() => errorMessage;

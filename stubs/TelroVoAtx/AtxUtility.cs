@@ -1,5 +1,8 @@
 // Stand-in for the COM component TelroVoAtx (not on this machine): AtxUtility, the conversions,
 // digests and code-page texts that the program calls.
+using System;
+using System.Linq;
+using System.Threading;
 using Org.BouncyCastle.Security;
 
 namespace TelroVoAtx
@@ -34,6 +37,23 @@ namespace TelroVoAtx
             if (algorithm < 0 || algorithm >= names.Length)
                 throw new AtxException(AtxException.NotSupported, "Digest algorithm " + algorithm + " is not supported.");
             return Binary.ToObjects(DigestUtilities.CalculateDigest(names[algorithm], Binary.ToBytes(data, codePageValue)));
+        }
+
+        /// <summary>Waits up to timeout ms for a card with the ATR (any card for an empty one): 0, else 10.</summary>
+        public int WaitForInsert(string atr, int timeout, string reader) => Wait(atr, timeout, true);
+
+        /// <summary>Waits up to timeout ms until no card with the ATR is left: 0, else 10.</summary>
+        public int WaitForRemove(string atr, int timeout, string reader) => Wait(atr, timeout, false);
+
+        private static int Wait(string atr, int timeout, bool inserted)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            while (Devices.AllCards().Any(c => string.IsNullOrEmpty(atr) || c["atr"] == atr) != inserted)
+            {
+                if (DateTime.Now >= end) return 10;
+                Thread.Sleep(100);
+            }
+            return 0;
         }
     }
 }
