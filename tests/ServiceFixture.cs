@@ -10,16 +10,16 @@ namespace EvmeZa.Tests
     /// <summary>Starts the service as Program.cs joins it, once for every test class.</summary>
     public sealed class ServiceFixture : IDisposable
     {
-        private readonly BrameroService service = new BrameroService(new NancyHost(new Uri(Resource.Url)));
+        public readonly BrameroService Service = new BrameroService(new NancyHost(new Uri(Resource.Url)));
 
         public ServiceFixture()
         {
-            service.Start();
+            Service.Start();
         }
 
         public void Dispose()
         {
-            service.Stop();
+            Service.Stop();
         }
 
         public static string Send(string method, string path, string body = null)

@@ -6,6 +6,22 @@ namespace EvmeZa.Tests
     [Collection("service")]
     public class ServiceTests
     {
+        private readonly ServiceFixture fixture;
+
+        public ServiceTests(ServiceFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void StoppedServiceAnswersNoMoreUntilStartedAgain()
+        {
+            fixture.Service.Stop();
+            Assert.Throws<System.Net.WebException>(() => ServiceFixture.Send("GET", ""));
+            fixture.Service.Start();
+            Assert.Equal("test...(GET)", ServiceFixture.Send("GET", ""));
+        }
+
         [Fact]
         public void RootAnswersItsTestTexts()
         {

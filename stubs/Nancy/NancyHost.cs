@@ -12,6 +12,7 @@ namespace Nancy.Hosting.Self
     {
         private readonly Uri baseUri;
         private HttpListener listener;
+        private Type[] moduleTypes;
 
         public NancyHost(Uri baseUri)
         {
@@ -20,6 +21,7 @@ namespace Nancy.Hosting.Self
 
         public void Start()
         {
+            moduleTypes = ModuleTypes();
             listener = new HttpListener();
             listener.Prefixes.Add(baseUri.ToString());
             listener.Start();
@@ -54,7 +56,7 @@ namespace Nancy.Hosting.Self
                 object answer = null;
                 bool found = false;
                 // A new module for each request, as Nancy makes them.
-                foreach (var type in ModuleTypes())
+                foreach (var type in moduleTypes)
                 {
                     var module = (NancyModule)Activator.CreateInstance(type);
                     if (found = module.TryAnswer(context.Request.HttpMethod, path, request, out answer)) break;

@@ -78,7 +78,7 @@ namespace TelroVoAtx
         {
             byte[] envelope = Envelope(ReadAll(inputPath), new[] { ReadCertificateFile(certPath) }, secretKeyAlg);
             byte[] output = cmsDataType == 1 ? System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(envelope)) : envelope;
-            WriteFile(outputPath == "" ? inputPath + ".p7e" : outputPath, output);
+            Write(outputPath == "" ? inputPath + ".p7e" : outputPath, output);
         });
 
         /// <summary>Envelopes binary data, or a text in the code page, for a password.</summary>
@@ -158,14 +158,13 @@ namespace TelroVoAtx
             EncryptedContentInfo info = envelope.EncryptedContentInfo;
             if (info.EncryptedContent == null) throw new AtxException(AtxException.InputError, p7vPath + " holds no encrypted content.");
             WriteEnvelope(p7kPath, envelope, new EncryptedContentInfo(info.ContentType, info.ContentEncryptionAlgorithm, null));
-            WriteFile(encPath, Binary.ToObjects(info.EncryptedContent.GetOctets()));
+            Write(encPath, info.EncryptedContent.GetOctets());
         });
 
-        private void WriteEnvelope(string path, EnvelopedData envelope, EncryptedContentInfo info)
+        private static void WriteEnvelope(string path, EnvelopedData envelope, EncryptedContentInfo info)
         {
             var written = new EnvelopedData(envelope.OriginatorInfo, envelope.RecipientInfos, info, envelope.UnprotectedAttrs);
-            if (!WriteFile(path, Binary.ToObjects(new ContentInfo(CmsObjectIdentifiers.EnvelopedData, written).GetEncoded(Asn1Encodable.Der))))
-                throw new AtxException(errorCode, errorMessage);
+            Write(path, new ContentInfo(CmsObjectIdentifiers.EnvelopedData, written).GetEncoded(Asn1Encodable.Der));
         }
 
         private void SignData(KeyPair signer, string ticket, int sigFormat)

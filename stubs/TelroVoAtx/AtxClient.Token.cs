@@ -16,7 +16,6 @@ namespace TelroVoAtx
     {
         private const string LicenseError = "3001";
 
-        private string loadedLibrary;
         private Card readCard;
         private object[] cardAtrs = new object[0];
 
@@ -31,12 +30,11 @@ namespace TelroVoAtx
         /// <summary>Releases what the client holds.</summary>
         public void Finalize()
         {
-            loadedLibrary = null;
             readCard = null;
             contentBytes = new byte[0];
         }
 
-        public bool LoadP11(string p11) => Run(() => loadedLibrary = Devices.Library(p11));
+        public bool LoadP11(string p11) => Run(() => Devices.Library(p11));
 
         /// <summary>For each slot with a card, the Base64 certificates it holds, comma-separated.</summary>
         public bool ServiceGetSlotInfo(string p11) => Run(() =>
@@ -81,8 +79,7 @@ namespace TelroVoAtx
             if (envelope.Length > 0 && envelope[0] != 0x30)
                 envelope = Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(envelope));
             DecodeByToken(p11, pincode, envelope);
-            if (!WriteFile(outputPath == "" ? Path.ChangeExtension(inputPath, null) : outputPath, envDecodedBinData))
-                throw new AtxException(errorCode, errorMessage);
+            Write(outputPath == "" ? Path.ChangeExtension(inputPath, null) : outputPath, Binary.ToBytes(envDecodedBinData, 0));
         });
 
         /// <summary>Writes a PFX's key, encrypted with the token PIN, and its certificate into the slot, named LABEL-ID.</summary>
@@ -96,8 +93,8 @@ namespace TelroVoAtx
             byte[] salt = new byte[16];
             new SecureRandom().NextBytes(salt);
             var encrypted = EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo("PBEWITHSHAAND3-KEYTRIPLEDES-CBC", pincode.ToCharArray(), salt, 2048, imported.Key);
-            File.WriteAllBytes(pair + ".key", encrypted.GetEncoded());
-            File.WriteAllBytes(pair + ".cer", imported.Certificate.GetEncoded());
+            Write(pair + ".key", encrypted.GetEncoded());
+            Write(pair + ".cer", imported.Certificate.GetEncoded());
         });
 
         /// <summary>The card ID of the card in the library's slot.</summary>

@@ -51,17 +51,7 @@ namespace TelroVoAtx
             fileContent = Binary.Encode(ReadAll(path), int.Parse(format), codePageValue));
 
         /// <summary>Writes binary data, or a text in the code page.</summary>
-        public bool WriteFile(string path, object data) => Run(() =>
-        {
-            try
-            {
-                File.WriteAllBytes(path, Binary.ToBytes(data, codePageValue));
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
-            {
-                throw new AtxException(AtxException.FileError, "Cannot write " + path + ": " + ex.Message);
-            }
-        });
+        public bool WriteFile(string path, object data) => Run(() => Write(path, Binary.ToBytes(data, codePageValue)));
 
         /// <summary>Runs one call: clears the last error, and turns a failure into false with its code and message.</summary>
         private bool Run(Action call)
@@ -84,6 +74,18 @@ namespace TelroVoAtx
                 errorMessage = ex.Message;
             }
             return false;
+        }
+
+        private static void Write(string path, byte[] bytes)
+        {
+            try
+            {
+                File.WriteAllBytes(path, bytes);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
+            {
+                throw new AtxException(AtxException.FileError, "Cannot write " + path + ": " + ex.Message);
+            }
         }
 
         private static byte[] ReadAll(string path)
