@@ -52,8 +52,7 @@ namespace TelroVoAtx
         public bool ServiceGetCertFromToken(string p11, string pincode, int certType, int certNo, int certFormat) => Run(() =>
         {
             Card card = Devices.SlotCard(p11, tokenSlot);
-            foreach (string pair in Pairs(card).Where(p => File.Exists(p + ".key")))
-                ReadKey(pair, pincode);
+            Login(card, pincode);
             ListTokenCertificates(card, certType, certNo, certFormat);
         });
 
@@ -86,8 +85,7 @@ namespace TelroVoAtx
         public bool ServiceImportPFXDataToToken(string p11, string pincode, string pfx, string pfxPwd, string label, string id) => Run(() =>
         {
             Card card = Devices.SlotCard(p11, tokenSlot);
-            string existing = Pairs(card).FirstOrDefault(p => File.Exists(p + ".key"));
-            if (existing != null) ReadKey(existing, pincode);
+            Login(card, pincode);
             KeyPair imported = LoadPfx(FromBase64(pfx), pfxPwd);
             string pair = Path.Combine(card.Slot, label + "-" + id);
             byte[] salt = new byte[16];
@@ -174,6 +172,13 @@ namespace TelroVoAtx
             string pair = Pairs(Devices.SlotCard(p11, tokenSlot)).FirstOrDefault(p => File.Exists(p + ".key") && recipients.Any(r => r.RecipientID.Match(ReadCertificate(p))))
                 ?? throw new AtxException(AtxException.DecryptError, "The envelope is not for a key of this token.");
             DecodeEnvelope(new KeyPair { Key = ReadKey(pair, pincode), Certificate = ReadCertificate(pair) }, envelope);
+        }
+
+        /// <summary>Checks the token PIN: it must open the slot's keys (ImportPFXToToken keeps them under one PIN).</summary>
+        private static void Login(Card card, string pincode)
+        {
+            string first = Pairs(card).FirstOrDefault(p => File.Exists(p + ".key"));
+            if (first != null) ReadKey(first, pincode);
         }
 
         /// <summary>The key pair at tokenHandle in the token's slot, opened with the PIN.</summary>
