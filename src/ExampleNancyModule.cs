@@ -160,7 +160,7 @@ namespace EvmeZa
                     }
                     else
                     {
-                        if (errorMessage.IndexOf("Smart Card") > 0)
+                        if (errorMessage.IndexOf("Smart Card") >= 0)
                             continue;
                         return BrameroUtility.GenerateErrorMessage(errorMessage, code, input.funcName);
                     }
@@ -522,6 +522,7 @@ namespace EvmeZa
                 if (input == null)
                 {
                     logger.Debug("GetCertFromToken inputData = null");
+                    return NullParameterError(MessageResource.Schema.pkcs11.ToString(), "GetCertFromToken");
                 }
                 else
                 {
@@ -558,6 +559,7 @@ namespace EvmeZa
                 if (input == null)
                 {
                     logger.Debug("GetCertFromTokenWithoutPincode inputData = null");
+                    return NullParameterError(MessageResource.Schema.pkcs11.ToString(), "GetCertFromTokenWithoutPincode");
                 }
                 else
                 {

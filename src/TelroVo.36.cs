@@ -57,7 +57,7 @@ namespace EvmeZa
                         // A "Smart Card" error means this driver does not see the card, so it is
                         // released and the next listed driver is tried; any other Init error stops
                         // the search.
-                        if (message.IndexOf("Smart Card") > 0)
+                        if (message.IndexOf("Smart Card") >= 0)
                         {
                             AtxClient.Finalize();
                             continue;
@@ -67,7 +67,7 @@ namespace EvmeZa
 
                     bl = (bool)AtxClient.GetCertFromToken(0.ToString(), -1, 1.ToString());
                     if(!bl){
-                        if (AtxClient.GetErrorMessage().IndexOf("ExportCertificate failed") > 0 && pkcs11.Equals("HCAPKCS11.dll"))
+                        if (AtxClient.GetErrorMessage().IndexOf("ExportCertificate failed") >= 0 && pkcs11.Equals("HCAPKCS11.dll"))
                             message= Resource.NotSupportThisHCA;
                         else
                         {

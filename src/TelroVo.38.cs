@@ -48,9 +48,9 @@ namespace EvmeZa
                 HCAInfoJObj.Add(new JProperty(MessageResource.HCA.beginDate.ToString(), AtxClient.GetHCABeginDate().Replace("\x00", "").Replace("\x01", "")));
                 HCAInfoJObj.Add(new JProperty(MessageResource.HCA.endDate.ToString(), AtxClient.GetHCAEndDate().Replace("\x00", "").Replace("\x01", "")));
                 HCAInfoJObj.Add(new JProperty(MessageResource.HCA.keySize.ToString(), AtxClient.GetHCACardKeySize().Replace("\x00", "").Replace("\x01", "")));
-                // Switches on the raw card type, without stripping. A padded value such as "0\x00"
-                // matches no case and yields only the common fields.
-                switch (AtxClient.GetHCACardType())
+                // Switches on the card type stripped like every field above, so a padded value such
+                // as "0\x00" still matches its case.
+                switch (AtxClient.GetHCACardType().Replace("\x00", "").Replace("\x01", ""))
                 {
 
                     // Type "0" adds the hospital fields.

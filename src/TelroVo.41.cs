@@ -24,6 +24,7 @@ namespace EvmeZa
             Type atxUtilityType = null;
             dynamic atxUtility = null;
             FileSystemObject fsObject = null;
+            string strFilePath = null;
             message = "";
             code = Resource.NancyCodeDefault;
             try
@@ -62,7 +63,7 @@ namespace EvmeZa
                 {
                     randomUtility = null;
                 }
-                string strFilePath = objFolder.Path + @"\" + strFileName;
+                strFilePath = objFolder.Path + @"\" + strFileName;
 
                 // WriteFile must return exactly 1 for success; any other value, including a
                 // boolean true, is treated as a failed write and the error code is read from the
@@ -87,13 +88,9 @@ namespace EvmeZa
                 // so both are read before Finalize runs in the finally block.
                 if (!hr)
                 {
-                    // The temporary file holds the PFX bundle, so it is deleted on the import
-                    // failure path before the exception is raised, as well as after success.
-                    fsObject.DeleteFile(strFilePath);
                     code = atxClient.GetErrorCode();
                     throw new Exception(atxClient.GetErrorMessage());
                 }
-                fsObject.DeleteFile(strFilePath);
                 code = atxClient.GetErrorCode();
                 return true;
             }
@@ -105,8 +102,11 @@ namespace EvmeZa
             }
             finally
             {
-                // Finalize runs whether the import succeeded or failed, but only when the client
-                // was actually created.
+                // The temporary file holds the PFX bundle, so it is deleted on every path once
+                // written. Finalize runs whether the import succeeded or failed, but only when the
+                // client was actually created.
+                if (strFilePath != null && fsObject.FileExists(strFilePath))
+                    fsObject.DeleteFile(strFilePath);
                 if (atxClient != null)
                     atxClient.Finalize();
                 atxClient = null;                

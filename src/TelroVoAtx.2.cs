@@ -60,7 +60,7 @@ namespace EvmeZa
                             if (!atxClient.Init(libpath).Equals(0))
                             {
                                 message = atxClient.GetErrorMessage() + " " + libpath;
-                                if (message.IndexOf("Smart Card") > 0)
+                                if (message.IndexOf("Smart Card") >= 0)
                                 {
                                     atxClient.Finalize();
                                     continue;
@@ -71,7 +71,7 @@ namespace EvmeZa
                             initSuccess = atxClient.GetCertFromToken("0", -1, "1");
                             if (initSuccess == false)
                             {
-                                if (atxClient.GetErrorMessage().IndexOf("ExportCertificate failed") > 0 && libpath.Equals("HCAPKCS11.dll"))
+                                if (atxClient.GetErrorMessage().IndexOf("ExportCertificate failed") >= 0 && libpath.Equals("HCAPKCS11.dll"))
                                 {
                                     message = Resource.NotSupportThisHCA;
                                 }

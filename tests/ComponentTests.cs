@@ -105,10 +105,11 @@ namespace EvmeZa.Tests
         }
 
         [Fact]
-        public void DecodeP7WithoutACodePageAnswersTheContentInBase64()
+        public void DecodeP7AnswersTheContentInBase64OrInItsCodePage()
         {
             string p7 = (string)Ok("EncodeP7SignedDataByPfx", Pfx("EncodeP7SignedDataByPfx", "alice", new { ticket = Ticket, p7Format = 1 }))["p7SignedData"];
             Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes(Ticket)), (string)Ok("DecodeP7", new { funcName = "DecodeP7", p7 })["content"]);
+            Assert.Equal(Encoding.GetEncoding(28591).GetString(Encoding.UTF8.GetBytes(Ticket)), (string)Ok("DecodeP7", new { funcName = "DecodeP7", p7, codePage = 28591 })["content"]);
         }
 
         [Theory]

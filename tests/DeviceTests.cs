@@ -47,11 +47,12 @@ namespace EvmeZa.Tests
         [Fact]
         public void GetSlotInfoListsTheSlotsWithACardAndSkipsLibrariesWithout()
         {
-            Devices(Library + "/0", Card, Library + "/1", null, "Empty.dll/0", null);
+            Devices(Library + "/0", Card, Library + "/1", null, Library + "/2", Card, "Empty.dll/0", null);
             Import("alice");
             JToken slots = Ok("GetSlotInfo", new { funcName = "GetSlotInfo", pkcs11 = "Empty.dll," + Library })["slotsInfo"];
-            JToken slot = slots.Single()["slots"].Single();
+            JToken slot = slots.Single()["slots"].First();
             Assert.Equal(Library, (string)slots.Single()["pkcs11"]);
+            Assert.Empty(slots.Single()["slots"].Last()["subjects"]);
             Assert.StartsWith("(sign,encrypt)-", (string)slot["subjects"].Single());
             Assert.Contains("CN=alice", (string)slot["subjects"].Single());
 
@@ -211,7 +212,7 @@ namespace EvmeZa.Tests
             Assert.Equal("General Hospital", (string)hospital["hospitalName"]);
             Assert.Null(hospital["personCHTName"]);
 
-            Devices("HCAPKCS11.dll/0", "atr=3B01\nHCACardVersion=2\nHCACardType=1\nHCAPersonCHTName=王小明\nHCAPersonID=A123456789");
+            Devices("HCAPKCS11.dll/0", "atr=3B01\nHCACardVersion=2\nHCACardType=1\u0000\nHCAPersonCHTName=王小明\nHCAPersonID=A123456789");
             JObject person = JObject.Parse(Send("POST", "HCAGetCardInfo/", "{}"));
             Assert.Equal("王小明", (string)person["personCHTName"]);
             Assert.Null(person["hospitalName"]);

@@ -21,6 +21,11 @@ namespace Scripting
             return new Folder { Path = System.IO.Path.GetTempPath().TrimEnd(System.IO.Path.DirectorySeparatorChar) };
         }
 
+        public bool FileExists(string fileSpec)
+        {
+            return File.Exists(fileSpec);
+        }
+
         public void DeleteFile(string fileSpec)
         {
             File.Delete(fileSpec);
