@@ -50,9 +50,11 @@ namespace EvmeZa.Tests
             Devices(Library + "/0", Card, Library + "/1", null, Library + "/2", Card, "Empty.dll/0", null);
             Import("alice");
             JToken slots = Ok("GetSlotInfo", new { funcName = "GetSlotInfo", pkcs11 = "Empty.dll," + Library })["slotsInfo"];
-            JToken slot = slots.Single()["slots"].First();
+            JToken[] slotList = slots.Single()["slots"].ToArray();
+            JToken slot = slotList[0];
             Assert.Equal(Library, (string)slots.Single()["pkcs11"]);
-            Assert.Empty(slots.Single()["slots"].Last()["subjects"]);
+            Assert.Equal(2, slotList.Length);
+            Assert.Empty(slotList[1]["subjects"]);
             Assert.StartsWith("(sign,encrypt)-", (string)slot["subjects"].Single());
             Assert.Contains("CN=alice", (string)slot["subjects"].Single());
 
