@@ -16,8 +16,7 @@ namespace EvmeZa
         /// <returns></returns>
         internal static string EncodeBase64(byte[] data)
         {
-            string stringData = Convert.ToBase64String(data);
-            return stringData;
+            return Convert.ToBase64String(data);
         }
         /// <summary>
         /// base64轉byte
@@ -26,12 +25,7 @@ namespace EvmeZa
         /// <returns></returns>
         internal static byte[] DecodeBase64(String base64String)
         {
-            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            Decoder utf8Decode = encoding.GetDecoder();
-
-            byte[] todecode_byte = Convert.FromBase64String(base64String);
-            int charCount = utf8Decode.GetCharCount(todecode_byte, 0, todecode_byte.Length);
-            return todecode_byte;
+            return Convert.FromBase64String(base64String);
         }
         /// <summary>
         /// byte to 16進位字串   ex: 12 -> "0c"   
@@ -40,8 +34,7 @@ namespace EvmeZa
         /// <returns></returns>
         internal static string EncodeHex(byte[] data)
         {
-            string stringData = BitConverter.ToString(data).Replace("-", "").ToLower();
-            return stringData;
+            return BitConverter.ToString(data).Replace("-", "").ToLower();
         }
         /// <summary>
         /// 16進位字串 to byte   ex: "0C" -> 12     
@@ -77,8 +70,7 @@ namespace EvmeZa
         /// <returns></returns>
         internal static object[] ByteToObject(byte[] bytedata)
         {
-            object[] objdata = null;
-            objdata = new object[bytedata.Length];
+            object[] objdata = new object[bytedata.Length];
             for (int i = 0; i < bytedata.Length; ++i)
             {
                 objdata[i] = bytedata[i];
@@ -139,8 +131,7 @@ namespace EvmeZa
                 AtxUtility = Activator.CreateInstance(type);
                 if (codepage.HasValue)
                     AtxUtility.codepage = codepage;
-                string stringData = AtxUtility.BSTR_MultiByteToWideChar(data);
-                return stringData;
+                return AtxUtility.BSTR_MultiByteToWideChar(data);
             }
             finally
             {
