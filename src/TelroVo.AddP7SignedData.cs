@@ -107,7 +107,7 @@ namespace EvmeZa
                     // same string can be returned and loaded into the certificate object.
                     certificate = atxUtility.BSTR_BinToB64(atxClient.certificates);
                     atxCertificate.B64Cert = certificate;
-                    certInfoObject = GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, 1);
+                    certInfoObject = GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, CERT_FMT_BASE64);
                     code = atxClient.GetErrorCode();
                     return true;
                 }

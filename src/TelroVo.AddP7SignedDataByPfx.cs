@@ -13,9 +13,9 @@ namespace EvmeZa
         /// </summary>
         public static bool AddP7SignedDataByPfx(AddP7SignedDataByPfx inputData, out string p7SignedData, out string certificate, out JObject certInfoObject, out string message, out string code)
         {
-            dynamic std = null;
-            dynamic stu = null;
-            dynamic stul = null;
+            dynamic atxClient = null;
+            dynamic atxCertificate = null;
+            dynamic atxUtility = null;
             // Every output is set before any COM call, so each return path hands back defined
             // values even when creation fails.
             p7SignedData = "";
@@ -26,53 +26,53 @@ namespace EvmeZa
             try
             {
                 //申明服务对象
-                Type type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (type == null)
+                Type atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                std = Activator.CreateInstance(type); //创建实例
-                if (std == null)
+                atxClient = Activator.CreateInstance(atxClientType); //创建实例
+                if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
                 //申明服务对象
-                Type type1 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
-                if (type1 == null)
+                Type atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                if (atxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
-                stu = Activator.CreateInstance(type1); //创建实例
-                if (stu == null)
+                atxCertificate = Activator.CreateInstance(atxCertificateType); //创建实例
+                if (atxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //申明服务对象
-                Type type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (type2 == null)
+                Type atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
-                stul = Activator.CreateInstance(type2); //创建实例
-                if (stul == null)
+                atxUtility = Activator.CreateInstance(atxUtilityType); //创建实例
+                if (atxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
                 //设置签名算法
-                std.RSASignAlg(inputData.signAlg.Value);
+                atxClient.RSASignAlg(inputData.signAlg.Value);
 
                 // Adds a further signature to the existing message oldP7 using the PFX file and
                 // password; the two format values say how the input is read and how the result is
                 // encoded.
-                var code_SignP7 = std.ServiceAddP7SignedDataByPfx(inputData.pfxPath, inputData.pfxPwd, inputData.oldP7, inputData.oldP7Format.Value, inputData.newP7Format.Value);
-                if (!code_SignP7)
+                var isSuccess = atxClient.ServiceAddP7SignedDataByPfx(inputData.pfxPath, inputData.pfxPwd, inputData.oldP7, inputData.oldP7Format.Value, inputData.newP7Format.Value);
+                if (!isSuccess)
                 {
-                    message = std.GetErrorMessage();
-                    code = std.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return false;
                 }
                 else
                 {
-                    p7SignedData = std.p7SignedData;
+                    p7SignedData = atxClient.p7SignedData;
                     // The signer certificate comes back as binary, so it is turned into Base64
                     // before being returned and parsed.
-                    certificate = stul.BSTR_BinToB64(std.certificates);
+                    certificate = atxUtility.BSTR_BinToB64(atxClient.certificates);
                     // The certificate object is loaded with the Base64 value before
                     // GetCertificateInfos reads its details.
-                    stu.B64Cert = certificate;
-                    certInfoObject = TelroVo.GetCertificateInfos(stu, stul, certInfoObject, certificate, 1);
-                    code = std.GetErrorCode();
+                    atxCertificate.B64Cert = certificate;
+                    certInfoObject = TelroVo.GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, CERT_FMT_BASE64);
+                    code = atxClient.GetErrorCode();
                     return true;
                 }
             }
@@ -89,11 +89,11 @@ namespace EvmeZa
                 // Only the client object is finalized; the certificate and utility objects are
                 // just released by clearing the references, on success, failure and exception
                 // alike.
-                if (std != null)
-                    std.Finalize();
-                std = null;
-                stu = null;
-                stul = null;
+                if (atxClient != null)
+                    atxClient.Finalize();
+                atxClient = null;
+                atxCertificate = null;
+                atxUtility = null;
             }
         }
     }

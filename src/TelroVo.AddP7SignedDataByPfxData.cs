@@ -13,11 +13,11 @@ namespace EvmeZa
         {
 
             // Reference variable
-            Type atxClientProgID = null;//Type為類別資料
+            Type atxClientType = null;//Type為類別資料
             dynamic atxClient = null;//物件資料
-            Type atxCertProgID = null;
+            Type atxCertType = null;
             dynamic atxCert = null;
-            Type utilProgID = null;
+            Type utilType = null;
             dynamic util = null;
 
             // Default value for output parameters
@@ -32,26 +32,26 @@ namespace EvmeZa
             {
                 #region 啟動OCX元件
                 //取AtxClient.ocx類別註冊資料put into Type Structure
-                atxClientProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 // A null type means the ProgID is not registered on this machine, so it is
                 // reported before CreateInstance is attempted.
-                if (atxClientProgID == null) throw new Exception(Resource.GetAtxClientNullError);
-                atxClient = Activator.CreateInstance(atxClientProgID);
+                if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClient = Activator.CreateInstance(atxClientType);
 
                 if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
 
                 //取AtxCert.ocx類別註冊資料put into Type Structure
-                atxCertProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
-                if(atxCertProgID == null) throw new Exception(Resource.GetAtxCertificateNullError);
-                atxCert = Activator.CreateInstance(atxCertProgID);
+                atxCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                if(atxCertType == null) throw new Exception(Resource.GetAtxCertificateNullError);
+                atxCert = Activator.CreateInstance(atxCertType);
 
                 if (atxCert == null) throw new Exception(Resource.GetAtxCertificateNullError);
 
 
                 //取AtxUtility.ocx類別註冊資料put into Type Structure
-                utilProgID = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (utilProgID == null) throw new Exception(Resource.GetAtxUtilityNullError);
-                util = Activator.CreateInstance(utilProgID);
+                utilType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (utilType == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                util = Activator.CreateInstance(utilType);
 
                 if (util == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 #endregion
@@ -86,7 +86,7 @@ namespace EvmeZa
                     //set B64Cert 的屬性為加簽時證書
                     atxCert.B64Cert = certificate;
                     /** 取得證書屬性 **/
-                    certInfoObject = GetCertificateInfos(atxCert, util, certInfoObject, certificate, 1);
+                    certInfoObject = GetCertificateInfos(atxCert, util, certInfoObject, certificate, CERT_FMT_BASE64);
                     // Even on success the code is taken from the component, so callers receive its
                     // status code rather than the default.
                     code = atxClient.GetErrorCode();

@@ -10,13 +10,13 @@ namespace EvmeZa
         /// </summary>
         public static bool DecodeBinaryByPfx(BrameroDTO.DecodeBinaryByPfx inputData, out string envDecodedData, out string message, out string code)
         {
-            Type Bramero_ATXType = null;
-            object Bramero_ATXObject = null;
+            Type atxClientType = null;
+            object atxClient = null;
 
 
 
-            Type BrameroUtilityType = null;
-            object BrameroUtilityObject = null;
+            Type atxUtilityType = null;
+            object atxUtility = null;
 
 
 
@@ -30,36 +30,36 @@ namespace EvmeZa
             {
                 // A ProgID lookup returns null when the component is not registered, so a missing
                 // installation shows up as this error rather than a COM exception.
-                Bramero_ATXType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (Bramero_ATXType == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
                 // The utility object is created only after the client succeeds. A failure here
                 // therefore still reaches the client's Finalize call.
-                Bramero_ATXObject = (object)Activator.CreateInstance(Bramero_ATXType);
+                atxClient = Activator.CreateInstance(atxClientType);
 
-                if (Bramero_ATXObject == null)
+                if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
 
-                BrameroUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (BrameroUtilityType == null)
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
-                BrameroUtilityObject = (object)Activator.CreateInstance(BrameroUtilityType);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
 
-                if (BrameroUtilityObject == null)
+                if (atxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
 
                 //开始准备执行
-                var result = Bramero_ATXType.InvokeMember
+                var result = atxClientType.InvokeMember
                     (
                         "DecodeByPfx",
                         System.Reflection.BindingFlags.InvokeMethod,
                         null,//以绑定方式
-                        Bramero_ATXObject,//调用的实例化对象
-                        new object[] { inputData.envData, inputData.pfxPath, inputData.pfxPwd, ((int)1).ToString() }
+                        atxClient,//调用的实例化对象
+                        new object[] { inputData.envData, inputData.pfxPath, inputData.pfxPwd, 1.ToString() }
                     );
 
                 // The component signals success through its return value. Its error message and
@@ -69,30 +69,27 @@ namespace EvmeZa
                 {
 
                     //获得错误信息
-                    var GetErrorMessage = Bramero_ATXType.InvokeMember
+                    message = (string)atxClientType.InvokeMember
                         (
                             "GetErrorMessage",
                             System.Reflection.BindingFlags.InvokeMethod,
                             null,//以绑定方式
-                            Bramero_ATXObject,//调用的实例化对象
+                            atxClient,//调用的实例化对象
                             null 
                         );
 
-                    message = (string)GetErrorMessage;
 
 
                     //获得错误代码
-                    var GetErrorCode = Bramero_ATXType.InvokeMember
+                    code = (string)atxClientType.InvokeMember
                         (
                             "GetErrorCode",
                             System.Reflection.BindingFlags.InvokeMethod,
                             null,//以绑定方式
-                            Bramero_ATXObject,//调用的实例化对象
+                            atxClient,//调用的实例化对象
                             null
                         );
 
-                    //返回错误代码
-                    code = (string)GetErrorCode;
 
 
 
@@ -103,32 +100,28 @@ namespace EvmeZa
                 else
                 {
                     //获得环境数据
-                    var EnvDecodedData = BrameroUtilityType.InvokeMember
+                    envDecodedData = (string)atxUtilityType.InvokeMember
                         (
                             "BSTR_BinToB64",
                             System.Reflection.BindingFlags.InvokeMethod,
                             null,//以绑定方式
-                            BrameroUtilityObject,//调用的实例化对象
-                            new object[] { Bramero_ATXType.InvokeMember("envDecodedBinData",
-                            System.Reflection.BindingFlags.GetProperty, null, Bramero_ATXObject, null) }//调用的参数数组
+                            atxUtility,//调用的实例化对象
+                            new object[] { atxClientType.InvokeMember("envDecodedBinData",
+                            System.Reflection.BindingFlags.GetProperty, null, atxClient, null) }//调用的参数数组
                         );
-                    //返回 envDecodedData
-                    envDecodedData = (string)EnvDecodedData;
 
 
 
                     //获得错误代码
-                    var GetErrorCode = Bramero_ATXType.InvokeMember
+                    code = (string)atxClientType.InvokeMember
                         (
                             "GetErrorCode",
                             System.Reflection.BindingFlags.InvokeMethod,
                             null,//以绑定方式
-                            Bramero_ATXObject,//调用的实例化对象
+                            atxClient,//调用的实例化对象
                             null
                         );
 
-                    //返回错误代码
-                    code = (string)GetErrorCode;
 
 
 
@@ -149,23 +142,23 @@ namespace EvmeZa
             finally
             {
                 //释放不可控的资源
-                if (Bramero_ATXObject != null)
+                if (atxClient != null)
                 {
                     // This runs on every path once the client object exists, including after an
                     // exception, so the component's Finalize is always called before the reference
                     // is dropped. The utility object gets no such call.
-                    Bramero_ATXType.InvokeMember(
+                    atxClientType.InvokeMember(
                                 "Finalize",
                                 System.Reflection.BindingFlags.InvokeMethod,
                                 null,
-                                Bramero_ATXObject,
+                                atxClient,
                                 null
                                 );
                 }
 
                 //局部变量
-                Bramero_ATXObject = null;
-                BrameroUtilityObject = null;
+                atxClient = null;
+                atxUtility = null;
             }
 
         }

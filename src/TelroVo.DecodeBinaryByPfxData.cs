@@ -14,43 +14,43 @@ namespace EvmeZa
         /// </summary>
         public static Boolean DecodeBinaryByPfxData(BrameroDTO.DecodeBinaryByPfxData inputData, out string envDecodedData, out string message, out string code)
         {
-            Type t = null;
-            dynamic _atxClientPkcs7 = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
 
-            Type u = null;
-            dynamic _atxUtilityPkcs7 = null;
+            Type atxUtilityType = null;
+            dynamic atxUtility = null;
             envDecodedData = "";
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if(t == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if(atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
 
-                _atxClientPkcs7 = Activator.CreateInstance(t);
-                if (_atxClientPkcs7 == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
 
-                u = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (u == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null) throw new Exception(Resource.GetAtxUtilityNullError);
 
-                _atxUtilityPkcs7 = Activator.CreateInstance(u);
-                if (_atxUtilityPkcs7 == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
+                if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
 
                 //解密
-                var decode = _atxClientPkcs7.DecodeByPFXData(inputData.envData, inputData.pfx, inputData.pfxPwd, (1).ToString());
+                var decode = atxClient.DecodeByPFXData(inputData.envData, inputData.pfx, inputData.pfxPwd, (1).ToString());
                 // A false result returns the component's own message and code, leaving the decoded
                 // data empty.
                 if (!decode)
                 {
-                    message = _atxClientPkcs7.GetErrorMessage();
-                    code = _atxClientPkcs7.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return false;
                 }
 
                 //轉成Base64
-                envDecodedData = _atxUtilityPkcs7.BSTR_BinToB64(_atxClientPkcs7.envDecodedBinData);
+                envDecodedData = atxUtility.BSTR_BinToB64(atxClient.envDecodedBinData);
                 // On success the code still comes from the component rather than a fixed value.
-                code = _atxClientPkcs7.GetErrorCode();
+                code = atxClient.GetErrorCode();
                 //如果解密成功    
                 return true;
             }
@@ -66,9 +66,9 @@ namespace EvmeZa
             {
                 // Only the client object is finalized; the utility object is just released to the
                 // runtime.
-                if (_atxClientPkcs7 != null) _atxClientPkcs7.Finalize();
-                _atxClientPkcs7 = null;
-                _atxUtilityPkcs7 = null;
+                if (atxClient != null) atxClient.Finalize();
+                atxClient = null;
+                atxUtility = null;
             }
         }
 

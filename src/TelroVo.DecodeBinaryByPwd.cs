@@ -17,10 +17,10 @@ namespace EvmeZa
             // Both COM objects come from ProgIDs at run time, so this only works where the PKI
             // components are registered; a missing registration surfaces as a null type and
             // becomes an error message, not a crash.
-            Type atxType = null;
+            Type atxClientType = null;
             dynamic atxClient = null;
             Type atxUtilityType = null;
-            dynamic _atxUtility = null;
+            dynamic atxUtility = null;
             envDecodedData = "";
             message = "";
             // Outputs are preset so every exit path, including the catch, returns defined values;
@@ -28,17 +28,17 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                atxType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (atxType == null) { throw new Exception(Resource.GetAtxClientNullError); }
-                atxClient = Activator.CreateInstance(atxType);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) { throw new Exception(Resource.GetAtxClientNullError); }
+                atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null) { throw new Exception(Resource.GetAtxClientNullError); }
                 atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 if (atxUtilityType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
-                _atxUtility = Activator.CreateInstance(atxUtilityType);
-                if (_atxUtility == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
+                atxUtility = Activator.CreateInstance(atxUtilityType);
+                if (atxUtility == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
                 // The third argument is passed as the string "1", not an integer.
-                var _code = atxClient.DecodeByPwd(inputData.envData, inputData.password, 1.ToString());
-                if (!_code)
+                var isSuccess = atxClient.DecodeByPwd(inputData.envData, inputData.password, 1.ToString());
+                if (!isSuccess)
                 {
                     message = atxClient.GetErrorMessage();
                     code = atxClient.GetErrorCode();
@@ -46,7 +46,7 @@ namespace EvmeZa
                 }
                 // The decoded bytes are read from the client's property only after a successful
                 // decode and returned as Base64.
-                envDecodedData = _atxUtility.BSTR_BinToB64(atxClient.envDecodedBinData);
+                envDecodedData = atxUtility.BSTR_BinToB64(atxClient.envDecodedBinData);
                 code = atxClient.GetErrorCode();
                 return true;
             }
@@ -65,7 +65,7 @@ namespace EvmeZa
                     atxClient.Finalize();
                 }
                 atxClient = null;
-                _atxUtility = null;
+                atxUtility = null;
             }
         }
         #endregion

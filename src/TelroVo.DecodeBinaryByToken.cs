@@ -26,7 +26,7 @@ namespace EvmeZa
                 // surfaces as a null type rather than a load failure.
                 atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
                 // --- checking result
-                if (atxClientType == (System.Type)null) throw new System.Exception(Resource.GetAtxClientNullError);
+                if (atxClientType == null) throw new System.Exception(Resource.GetAtxClientNullError);
                 atxClient = System.Activator.CreateInstance(atxClientType);
 
                 // --- validate var
@@ -34,7 +34,7 @@ namespace EvmeZa
 
                 atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
                 // --- checking result
-                if (atxUtilityType == (System.Type)null) throw new System.Exception(Resource.GetAtxUtilityNullError);
+                if (atxUtilityType == null) throw new System.Exception(Resource.GetAtxUtilityNullError);
                 atxUtility = System.Activator.CreateInstance(atxUtilityType);
 
                 // --- validate var
@@ -43,8 +43,8 @@ namespace EvmeZa
                 // default.
                 if (inputData.slot != null) atxClient.tokenSlot = (int)inputData.slot;
 
-                bool _success = atxClient.ServiceDecodeByToken(inputData.pkcs11, inputData.pincode, inputData.envData, 1);
-                if (!_success)
+                bool isSuccess = atxClient.ServiceDecodeByToken(inputData.pkcs11, inputData.pincode, inputData.envData, 1);
+                if (!isSuccess)
                 {
                     message = atxClient.GetErrorMessage();
                     code = atxClient.GetErrorCode();

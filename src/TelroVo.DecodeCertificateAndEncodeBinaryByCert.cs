@@ -17,9 +17,9 @@ namespace EvmeZa
         /// <returns></returns>
         public static bool DecodeCertificate(DecodeCertificate inputData, out JObject certInfoObject, out string message, out string code)
         {
-            Type type = null;
-            dynamic atxLib = null;
-            Type typeAtxUtility = null;
+            Type atxCertificateType = null;
+            dynamic atxCertificate = null;
+            Type atxUtilityType = null;
             dynamic atxUtility = null;
 
             // certInfoObject, message and code are set before the try so every exit, including a
@@ -33,21 +33,21 @@ namespace EvmeZa
             {
                 //一.初始化設定
                 //A. 建立AtxCertificate介面
-                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
-                if (type == null)
+                atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                if (atxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
-                atxLib = Activator.CreateInstance(type);
+                atxCertificate = Activator.CreateInstance(atxCertificateType);
 
-                if (atxLib == null)
+                if (atxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //B. 建立AtxUtility介面
-                typeAtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (typeAtxUtility == null)
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 }
-                atxUtility = Activator.CreateInstance(typeAtxUtility);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
@@ -58,16 +58,16 @@ namespace EvmeZa
                 {
                     // Only 0 (hex) and 1 (Base64) load the certificate; any other certFormat
                     // leaves the component empty and parsing still runs on it.
-                    case 0:
-                        atxLib.HexCert = inputData.cert;
+                    case CERT_FMT_HEX:
+                        atxCertificate.HexCert = inputData.cert;
                         break;
-                    case 1:
-                        atxLib.B64Cert = inputData.cert;
+                    case CERT_FMT_BASE64:
+                        atxCertificate.B64Cert = inputData.cert;
                         break;
                 }
 
                 //三.證書基本資料解析
-                certInfoObject = GetCertificateInfos(atxLib, atxUtility, certInfoObject, inputData.cert, inputData.certFormat);
+                certInfoObject = GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, inputData.cert, inputData.certFormat);
 
                 // Atx_DEFAULT replaces the default code only after parsing finishes without
                 // throwing.
@@ -86,7 +86,7 @@ namespace EvmeZa
             {
                 // Dropping the references lets the COM objects be released; this runs on success
                 // and on failure.
-                atxLib = null;
+                atxCertificate = null;
                 atxUtility = null;
             }
         }
@@ -101,9 +101,9 @@ namespace EvmeZa
         /// <returns></returns>
         public static bool EncodeBinaryByCert(EncodeBinaryByCert inputData, out string envEncodedData, out string message, out string code)
         {
-            Type type = null;
-            dynamic atxLib = null;
-            Type typeAtxUtility = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
+            Type atxUtilityType = null;
             dynamic atxUtility = null;
             message = "";
             code = Resource.NancyCodeDefault;
@@ -113,24 +113,24 @@ namespace EvmeZa
             {
                 //一.初始化設定
                 //A. 建立AtxClient介面
-                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (type == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                atxLib = Activator.CreateInstance(type);
-                if (atxLib == null)
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
 
                 //B. 建立AtxUtility介面
-                typeAtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (typeAtxUtility == null)
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 }
-                atxUtility = Activator.CreateInstance(typeAtxUtility);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
@@ -141,22 +141,22 @@ namespace EvmeZa
                 dynamic bOriData = atxUtility.BSTR_B64ToBin(inputData.data);
                 
                 //三.原文加密
-                dynamic encDataB64 = atxLib.EncodeByCert(bOriData, inputData.certList, "1", 1);
+                dynamic isSuccess = atxClient.EncodeByCert(bOriData, inputData.certList, "1", 1);
                 // A falsy result from EncodeByCert means the component failed, so its own message
                 // and code are passed back unchanged.
-                if (!encDataB64)
+                if (!isSuccess)
                 {
-                    message = atxLib.GetErrorMessage();
-                    code = atxLib.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return false;
                 }
 
                 // The encrypted output is read from the component's property, not from the return
                 // value of EncodeByCert.
-                envEncodedData = atxLib.envEncodedData;
+                envEncodedData = atxClient.envEncodedData;
                 // On success the code still comes from the component, so callers see its code
                 // rather than Atx_DEFAULT.
-                code = atxLib.GetErrorCode();
+                code = atxClient.GetErrorCode();
                 return true;
             }
             catch (Exception ex)
@@ -171,11 +171,11 @@ namespace EvmeZa
             {
                 // Finalize is called only when the client was created, including after an early
                 // return or an exception.
-                if (atxLib != null)
+                if (atxClient != null)
                 {
-                    atxLib.Finalize();
+                    atxClient.Finalize();
                 }
-                atxLib = null;
+                atxClient = null;
                 atxUtility = null;
             }
         }

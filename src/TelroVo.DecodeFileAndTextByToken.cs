@@ -6,16 +6,16 @@ namespace EvmeZa
     {
         public static bool DecodeFileByToken(BrameroDTO.DecodeFileByToken inputData, out string message, out string code)
         {
-            Type type0 = null;
+            Type atxClientType = null;
             dynamic AtxClientObject = null;
             bool returnStatus = false;
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                type0 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (type0 == null) throw new Exception(Resource.GetAtxClientNullError);
-                AtxClientObject = Activator.CreateInstance(type0);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                AtxClientObject = Activator.CreateInstance(atxClientType);
 
                 //建立ATXCLIENT FAIL
                 if (AtxClientObject == null) throw new Exception(Resource.GetAtxClientNullError);
@@ -53,7 +53,7 @@ namespace EvmeZa
 
         public static bool DecodeTextByToken(BrameroDTO.DecodeTextByToken inputData, out string envDecodedData, out string message, out string code)
         {
-            Type type0 = null;
+            Type atxClientType = null;
             dynamic AtxClientObject = null;
             bool returnStatus = false;
             envDecodedData = "";
@@ -61,9 +61,9 @@ namespace EvmeZa
             code = Resource.NancyCodeDefault;
             try
             {
-                type0 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (type0 == null) throw new Exception(Resource.GetAtxClientNullError);
-                AtxClientObject = Activator.CreateInstance(type0);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                AtxClientObject = Activator.CreateInstance(atxClientType);
 
 
                 //建立ATXCLIENT FAIL

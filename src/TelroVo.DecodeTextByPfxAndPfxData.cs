@@ -31,17 +31,17 @@ namespace EvmeZa
         /// <returns>成功返回true, 失败返回false</returns>
         public static bool DecodeTextByPfx(DecodeTextByPfx inputData, out string envDecodedData, out string message, out string code)
         {
-            Type t = null;
+            Type atxClientType = null;
             dynamic atxClient = null;
             envDecodedData = "";
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (t == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                atxClient = Activator.CreateInstance(t);
+                atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
@@ -110,18 +110,18 @@ namespace EvmeZa
         /// <returns>成功返回true, 失败返回false</returns>
         public static bool DecodeTextByPfxData(DecodeTextByPfxData inputData, out string envDecodedData, out string message, out string code)
         {
-            Type t = null;
+            Type atxClientType = null;
             dynamic atxClient = null;
             envDecodedData = "";
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (t == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                atxClient = Activator.CreateInstance(t);
+                atxClient = Activator.CreateInstance(atxClientType);
 
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);

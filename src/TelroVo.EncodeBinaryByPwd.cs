@@ -21,29 +21,29 @@ namespace EvmeZa
             try
             {
                 // A null type means the ProgID is not registered on this machine.
-                Type AtxClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (AtxClient == null)
+                Type atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                atxClient = Activator.CreateInstance(AtxClient);
+                atxClient = Activator.CreateInstance(atxClientType);
                 if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                Type AtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (AtxUtility == null)
+                Type atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
-                atxUtility = Activator.CreateInstance(AtxUtility);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
-                var rs1 = atxUtility.BSTR_B64ToBin(inputData.data);
+                var binaryData = atxUtility.BSTR_B64ToBin(inputData.data);
                 // Convert.ToUInt32(true) is 1, so the last argument is always the string "1". The
                 // password and algorithm go to the component as given; algorithm must have a value
                 // or .Value throws, which the catch below reports.
-                var rs2 = atxClient.EncodeByPwd(rs1, inputData.password, inputData.algorithm.Value, Convert.ToUInt32(true).ToString());
+                var isSuccess = atxClient.EncodeByPwd(binaryData, inputData.password, inputData.algorithm.Value, Convert.ToUInt32(true).ToString());
 
-                // rs2 is dynamic, so it must be convertible to bool; on failure the component's
+                // isSuccess is dynamic, so it must be convertible to bool; on failure the component's
                 // own message and code are returned.
-                if (!rs2)
+                if (!isSuccess)
                 {
                     message = atxClient.GetErrorMessage();
                     code = atxClient.GetErrorCode();

@@ -50,10 +50,9 @@ namespace EvmeZa
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
 
-                dynamic AtxClientLib = AtxClient;
                 // Signature and certificate arrive as Base64 and are converted to binary by the
                 // utility object before signing; content is passed unchanged.
-                dynamic encodeResult = AtxClientLib.EncodeP7(
+                dynamic encodeResult = AtxClient.EncodeP7(
                     inputData.content,
                     AtxUtility.BSTR_B64ToBin(inputData.signature),
                     AtxUtility.BSTR_B64ToBin(inputData.cert),
@@ -64,14 +63,14 @@ namespace EvmeZa
                 // exception.
                 if (!encodeResult)
                 {
-                    message = AtxClientLib.GetErrorMessage();
-                    code = AtxClientLib.GetErrorCode();
+                    message = AtxClient.GetErrorMessage();
+                    code = AtxClient.GetErrorCode();
 
                     return false;
                 }
 
-                p7SignedData = AtxClientLib.p7SignedData;
-                code = AtxClientLib.GetErrorCode();
+                p7SignedData = AtxClient.p7SignedData;
+                code = AtxClient.GetErrorCode();
 
                 return true;
             }

@@ -18,11 +18,11 @@ namespace EvmeZa
         public static bool EncodeP7SignedData(EncodeP7SignedData inputData, out string p7SignedData, out string signature, out string certificate, out JObject certInfoObject, out string message, out string code)
 
         {
-            Type type = null;
+            Type atxClientType = null;
             dynamic atx = null;
-            Type type2 = null;
+            Type atxCertType = null;
             dynamic atxCert = null;
-            Type type3 = null;
+            Type atxUtilType = null;
             dynamic atxUtil = null;
             p7SignedData = "";
             signature = "";
@@ -30,38 +30,38 @@ namespace EvmeZa
             certInfoObject = new JObject();
             message = "";
             code = Resource.NancyCodeDefault;
-            bool result2;
+            bool result;
             try
             {
                 // The three objects are resolved by ProgID at run time, so a missing or
                 // unregistered component shows up as a null type and becomes an exception with its
                 // own resource message.
-                type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (type == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                atx = Activator.CreateInstance(type);
+                atx = Activator.CreateInstance(atxClientType);
                 if (atx == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
-                type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
-                if (type2 == null)
+                atxCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                if (atxCertType == null)
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 }
-                atxCert = Activator.CreateInstance(type2);
+                atxCert = Activator.CreateInstance(atxCertType);
                 if (atxCert == null)
                 {
                     throw new Exception(Resource.GetAtxCertificateNullError);
                 }
-                type3 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (type3 == null)
+                atxUtilType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 }
-                atxUtil = Activator.CreateInstance(type3);
+                atxUtil = Activator.CreateInstance(atxUtilType);
                 if (atxUtil == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
@@ -90,16 +90,16 @@ namespace EvmeZa
                     certificate = (string)atxUtil.BSTR_BinToB64(atx.certificates);
                     // The certificate details are read from the Base64 form of the certificate
                     // returned by the signing call.
-                    atxCert.B64Cert = (string)certificate;
-                    certInfoObject = GetCertificateInfos(atxCert, atxUtil, certInfoObject, certificate, 1);
+                    atxCert.B64Cert = certificate;
+                    certInfoObject = GetCertificateInfos(atxCert, atxUtil, certInfoObject, certificate, CERT_FMT_BASE64);
                     code = (string)atx.GetErrorCode();
-                    result2 = true;
+                    result = true;
                 }
                 else
                 {
                     message = (string)atx.GetErrorMessage();
                     code = (string)atx.GetErrorCode();
-                    result2 = false;
+                    result = false;
                 }
             }
             catch (Exception ex)
@@ -108,7 +108,7 @@ namespace EvmeZa
                 // Only the exception text is appended; code keeps the value it had when the
                 // exception was thrown.
                 message += ex.Message;
-                result2 = false;
+                result = false;
             }
             finally
             {
@@ -121,7 +121,7 @@ namespace EvmeZa
                 atxUtil = null;
                 atxCert = null;
             }
-            return result2;
+            return result;
         }
     }
 }

@@ -78,7 +78,7 @@ namespace EvmeZa
                     // object and GetCertificateInfos both take that form.
                     certificate = atxUtility.BSTR_BinToB64(atxClient.certificates);
                     atxCertificate.B64Cert = certificate;
-                    certInfoObject = TelroVo.GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, 1);
+                    certInfoObject = TelroVo.GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, CERT_FMT_BASE64);
                     code = atxClient.GetErrorCode();
                     return true;
                 }

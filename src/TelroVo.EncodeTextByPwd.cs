@@ -11,10 +11,10 @@ namespace EvmeZa
         /// </summary>
         public static bool EncodeTextByPwd(BrameroDTO.EncodeTextByPwd inputData, out string envEncodedData, out string message, out string code)
         {
-            Type objClient = null;
-            dynamic objC = null;
-            Type objUtility = null;
-            dynamic objU = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
+            Type atxUtilityType = null;
+            dynamic atxUtility = null;
             envEncodedData = "";
             message = "";
             code = Resource.NancyCodeDefault;
@@ -22,40 +22,40 @@ namespace EvmeZa
             {
                 // The component is resolved by ProgID at run time, so a missing registration
                 // surfaces as a null type and is turned into the general error path.
-                objClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (objClient == null) throw new Exception(Resource.GetAtxClientNullError);
-                objC = Activator.CreateInstance(objClient);
-                if (objC == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
                
-                objUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (objUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
-                objU = Activator.CreateInstance(objUtility);
-                if (objU == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
+                if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
 
 
-                bool re = false;
+                bool isSuccess = false;
                 if (!inputData.codePage.HasValue) //기존 메소드 사용
                 {
-                    re = objC.EncodeByPwd(inputData.data, inputData.password, inputData.algorithm.Value, "1");
+                    isSuccess = atxClient.EncodeByPwd(inputData.data, inputData.password, inputData.algorithm.Value, "1");
                 }
                 else
                 {
                     // The code page must be set on the utility object before conversion, because
                     // the conversion call reads it.
-                    objU.codePage = inputData.codePage.Value;
-                    dynamic convertString = objU.BSTR_WideCharToMultiByte(inputData.data); //기존 데이터 codePage에 따라서 인코딩 변환
-                    re = objC.EncodeByPwd(convertString, inputData.password, inputData.algorithm.Value, "1"); //기존 메소드에 변환된 데이터 전송
+                    atxUtility.codePage = inputData.codePage.Value;
+                    dynamic convertString = atxUtility.BSTR_WideCharToMultiByte(inputData.data); //기존 데이터 codePage에 따라서 인코딩 변환
+                    isSuccess = atxClient.EncodeByPwd(convertString, inputData.password, inputData.algorithm.Value, "1"); //기존 메소드에 변환된 데이터 전송
                 }
-                if (re == false)
+                if (isSuccess == false)
                 {
-                    message = objC.GetErrorMessage();
-                    code = objC.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return false;
                 }
                 else
                 {
-                    envEncodedData = objC.envEncodedData;
-                    code = objC.GetErrorCode();
+                    envEncodedData = atxClient.envEncodedData;
+                    code = atxClient.GetErrorCode();
                     return true;
                 }
 
@@ -70,9 +70,9 @@ namespace EvmeZa
             {
                 // Runs on every exit, including thrown errors, so the client object is finalized
                 // whenever it was created.
-                if (objC != null) objC.Finalize();
-                objC = null;
-                objU = null;
+                if (atxClient != null) atxClient.Finalize();
+                atxClient = null;
+                atxUtility = null;
             }
         }
     }

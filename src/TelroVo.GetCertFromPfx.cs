@@ -72,10 +72,10 @@ namespace EvmeZa
                     {
                         switch ((int)inputData.certFormat)
                         {
-                            case 0:
+                            case CERT_FMT_HEX:
                                 atxCertificate.HexCert = certificateAt;
                                 break;
-                            case 1:
+                            case CERT_FMT_BASE64:
                                 atxCertificate.B64Cert = certificateAt;
                                 break;
                         }
@@ -97,10 +97,10 @@ namespace EvmeZa
                     {
                         switch ((int)inputData.certFormat)
                         {
-                            case 0:
+                            case CERT_FMT_HEX:
                                 certificate = atxClient.HexStringToB64(certificateAt);
                                 break;
-                            case 1:
+                            case CERT_FMT_BASE64:
                                 certificate = (string)certificateAt;
                                 break;
                         }

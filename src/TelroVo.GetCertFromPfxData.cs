@@ -13,54 +13,54 @@ namespace EvmeZa
             message = "";
             code = EvmeZa.Resource.NancyCodeDefault;
 
-            System.Type ObjType;
+            System.Type atxClientType;
             dynamic atxClient = null;
 
-            System.Type objCertType;
+            System.Type atxCertType;
             dynamic atxCert = null;
 
-            System.Type objAtxUtilityType;
+            System.Type atxUtilityType;
             dynamic atxUtility = null;
 
             try
             {
-                ObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 
-                if (null == ObjType)
+                if (null == atxClientType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
 
-                atxClient = System.Activator.CreateInstance(ObjType);
+                atxClient = System.Activator.CreateInstance(atxClientType);
 
                 if (null == atxClient)
                     throw new System.Exception(EvmeZa.Resource.GetAtxClientNullError);
 
-                objCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+                atxCertType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
 
-                if (null == objCertType)
+                if (null == atxCertType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
 
-                atxCert = System.Activator.CreateInstance(objCertType);
+                atxCert = System.Activator.CreateInstance(atxCertType);
 
                 if (null == atxCert)
                     throw new System.Exception(EvmeZa.Resource.GetAtxCertificateNullError);
 
-                objAtxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
 
-                if (null == objAtxUtilityType)
+                if (null == atxUtilityType)
                     throw new System.Exception(EvmeZa.Resource.GetAtxUtilityNullError);
 
-                atxUtility = System.Activator.CreateInstance(objAtxUtilityType);
+                atxUtility = System.Activator.CreateInstance(atxUtilityType);
 
                 if (null == atxUtility)
                     throw new System.Exception(EvmeZa.Resource.GetAtxUtilityNullError);
 
                 // Late-bound COM call; the format is passed as the integer's string form, so its
                 // value must match what the component expects.
-                var getCertFromPFXData_RETVAL = atxClient.GetCertFromPFXData(inputData.pfx, inputData.pfxPwd, inputData.certFormat.ToString());
+                var isSuccess = atxClient.GetCertFromPFXData(inputData.pfx, inputData.pfxPwd, inputData.certFormat.ToString());
 
                 // On a component failure the component's own message and code are returned, not
                 // the Resource prefix used in the catch block.
-                if (!getCertFromPFXData_RETVAL)
+                if (!isSuccess)
                 {
                     message = atxClient.GetErrorMessage();
                     code = atxClient.GetErrorCode();
@@ -69,23 +69,23 @@ namespace EvmeZa
                 }
 
                 // Only the first certificate in the bundle is read; any others are ignored.
-                var atxCertificate = atxClient.GetCertificateAt(0).ToString();
+                var certificate = atxClient.GetCertificateAt(0).ToString();
 
                 // A certFormat matching neither case leaves atxCert without certificate text
                 // before GetCertificateInfos reads it.
                 switch (inputData.certFormat)
                 {
                     case CERT_FMT_HEX:
-                        atxCert.HexCert = atxCertificate;
+                        atxCert.HexCert = certificate;
                         break;
 
                     case CERT_FMT_BASE64:
-                        atxCert.B64Cert = atxCertificate;
+                        atxCert.B64Cert = certificate;
                         break;
                 }
 
                 Newtonsoft.Json.Linq.JObject certInfoObj = new Newtonsoft.Json.Linq.JObject();
-                certInfoObj = EvmeZa.TelroVo.GetCertificateInfos(atxCert, atxUtility, certInfoObj, atxCertificate, inputData.certFormat);
+                certInfoObj = EvmeZa.TelroVo.GetCertificateInfos(atxCert, atxUtility, certInfoObj, certificate, inputData.certFormat);
 
                 string certString = "";
 
@@ -94,11 +94,11 @@ namespace EvmeZa
                 switch (inputData.certFormat)
                 {
                     case CERT_FMT_HEX:
-                        certString = atxClient.HexStringToB64(atxCertificate);
+                        certString = atxClient.HexStringToB64(certificate);
                         break;
 
                     case CERT_FMT_BASE64:
-                        certString = atxCertificate;
+                        certString = certificate;
                         break;
                 }
 

@@ -136,10 +136,10 @@ namespace EvmeZa
                     if (inputData.certFormat != null)
                         switch ((int)inputData.certFormat)
                         {
-                            case 0:
+                            case CERT_FMT_HEX:
                                 atxcertificateObject.HexCert = cert;
                                 break;
-                            case 1:
+                            case CERT_FMT_BASE64:
                                 atxcertificateObject.B64Cert = cert;
                                 break;
                             // Any other format sets neither property, so the certificate object
@@ -159,10 +159,10 @@ namespace EvmeZa
                     {
                         // Format 0 is hex and is converted to base64, so the certificate field is
                         // always base64 for formats 0 and 1.
-                        case 0:
+                        case CERT_FMT_HEX:
                             certificate = atxclientObject.HexStringToB64(cert);
                             break;
-                        case 1:
+                        case CERT_FMT_BASE64:
                             certificate = cert;
                             break;
                         // Any other format leaves the certificate field as an empty string.

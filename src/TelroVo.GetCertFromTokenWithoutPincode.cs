@@ -20,10 +20,10 @@ namespace EvmeZa
             out JArray certtificateJArray, out string message, out string code)
         {
            
-            Type AtxClient = null;
-            dynamic obj = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
             Type AtxCertificateType = null;
-            dynamic Certificate = null;
+            dynamic atxCertificate = null;
             Type AtxUtilityType = null;
             dynamic AtxUtility = null;
             bool result = false;
@@ -34,19 +34,19 @@ namespace EvmeZa
             try
             {
 
-                AtxClient = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (AtxClient == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                obj = Activator.CreateInstance(AtxClient);
-                if (obj == null)
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
 
                 AtxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (AtxCertificateType == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
-                Certificate = Activator.CreateInstance(AtxCertificateType);
-                if (Certificate == null)
+                atxCertificate = Activator.CreateInstance(AtxCertificateType);
+                if (atxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
 
@@ -63,36 +63,36 @@ namespace EvmeZa
                 // slot is left as is.
                 if (inputData.slot != null)
                 {
-                    obj.tokenSlot = inputData.slot.Value;
+                    atxClient.tokenSlot = inputData.slot.Value;
                 }
 
                 // certType, certNo and certFormat are read with .Value, so a null in any of them
                 // throws and ends up in the catch as an error message.
-                if (!obj.ServiceGetCertFromTokenWithoutPincode(inputData.pkcs11, inputData.certType.Value,
+                if (!atxClient.ServiceGetCertFromTokenWithoutPincode(inputData.pkcs11, inputData.certType.Value,
                         inputData.certNo.Value,inputData.certFormat.Value))
                 {
-                    message = obj.GetErrorMessage();
-                    code = obj.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     result = false;
                 }
                 else
                 {
-                    for (int i = 0; i < Convert.ToInt32(obj.certificatesLength); i++)
+                    for (int i = 0; i < Convert.ToInt32(atxClient.certificatesLength); i++)
                     {
 
-                        // The same Certificate COM object is reused for each entry, so its HexCert
+                        // The same AtxCertificate COM object is reused for each entry, so its HexCert
                         // or B64Cert is overwritten before every GetCertificateInfos call.
-                        var certificateData = obj.GetCertificateAt(i).ToString();
+                        var certificateData = atxClient.GetCertificateAt(i).ToString();
 
                         if (inputData.certFormat == CERT_FMT_HEX)
-                            Certificate.HexCert = certificateData;
+                            atxCertificate.HexCert = certificateData;
 
                         if (inputData.certFormat == CERT_FMT_BASE64)
-                            Certificate.B64Cert = certificateData;
+                            atxCertificate.B64Cert = certificateData;
 
                         var jsonObject = new JObject();
                                                
-                        jsonObject = GetCertificateInfos(Certificate, AtxUtility, jsonObject, certificateData,
+                        jsonObject = GetCertificateInfos(atxCertificate, AtxUtility, jsonObject, certificateData,
                             inputData.certFormat);
                         var calcCert = "";
                         // The certificate is always returned in Base64: HEX input is converted,
@@ -100,7 +100,7 @@ namespace EvmeZa
                         switch (inputData.certFormat)
                         {
                             case CERT_FMT_HEX:
-                                calcCert = obj.HexStringToB64(certificateData);
+                                calcCert = atxClient.HexStringToB64(certificateData);
                                 break;
 
                             case CERT_FMT_BASE64:
@@ -116,7 +116,7 @@ namespace EvmeZa
                     }
 
                     // On success, code still takes the COM component's error code.
-                    code = obj.GetErrorCode();
+                    code = atxClient.GetErrorCode();
                     result = true;
                 }
             }
@@ -130,11 +130,11 @@ namespace EvmeZa
             {
                 // Finalize runs on the client even after a failure, so the COM session is released
                 // on every path.
-                if (obj != null)
-                    obj.Finalize();
+                if (atxClient != null)
+                    atxClient.Finalize();
 
-                obj = null;
-                Certificate = null;
+                atxClient = null;
+                atxCertificate = null;
                 AtxUtility = null;
             }
 

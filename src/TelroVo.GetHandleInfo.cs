@@ -72,8 +72,8 @@ namespace EvmeZa
                     {
                         if (extension.Oid.Value.Equals("2.5.29.19"))
                         {
-                            var BasicConstraintsExtension = (X509BasicConstraintsExtension)extension;
-                            isCA = BasicConstraintsExtension.CertificateAuthority;
+                            var basicConstraints = (X509BasicConstraintsExtension)extension;
+                            isCA = basicConstraints.CertificateAuthority;
                         }
                     }
 

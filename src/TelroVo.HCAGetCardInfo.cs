@@ -25,15 +25,14 @@ namespace EvmeZa
                 if (type == null) throw new Exception(Resource.GetAtxClientNullError);
                 AtxClient = Activator.CreateInstance(type);
                 if (AtxClient == null) throw new Exception(Resource.GetAtxClientNullError);
-                dynamic GetCardData = AtxClient.ServiceHCAGetCardInfomationByPCSC();
+                dynamic isSuccess = AtxClient.ServiceHCAGetCardInfomationByPCSC();
                 // A false result means the card read failed; the component's own code replaces the
                 // default, and its message becomes the exception text.
-                if (!GetCardData)
+                if (!isSuccess)
                 {
                     // Read before throwing so the code reaches the caller through the out
                     // parameter.
-                    var errorcode = AtxClient.GetErrorCode();
-                    code = errorcode;
+                    code = AtxClient.GetErrorCode();
                     throw new Exception(AtxClient.GetErrorMessage());
                 }
                 //cardVersion

@@ -15,8 +15,8 @@ namespace EvmeZa
         /// </summary>
         public static bool HealthIDCardInfo(out JObject HealthIDCardInfoJObj, out string message, out string code)
         {
-            Type atxWebClass = null;
-            dynamic atxWeb = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
 
             message = "";
             code = Resource.NancyCodeDefault;
@@ -26,24 +26,24 @@ namespace EvmeZa
 
             try
             {
-                atxWebClass = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (atxWebClass == null)
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
 
-                atxWeb = Activator.CreateInstance(atxWebClass);
-                if (atxWeb == null)
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null)
                 {
                     throw new Exception(Resource.GetAtxClientNullError);
                 }
 
-                if (!atxWeb.ReadHealthIDCardInfo())
+                if (!atxClient.ReadHealthIDCardInfo())
                 {//讀取健保IC卡失敗,取得錯誤訊息
                     // The error code is read before throwing so the caller gets the component's
                     // code, not the default.
-                    code = atxWeb.GetErrorCode();
-                    throw new Exception(atxWeb.GetErrorMessage());
+                    code = atxClient.GetErrorCode();
+                    throw new Exception(atxClient.GetErrorMessage());
                 }
 
                 #region 成功
@@ -52,12 +52,12 @@ namespace EvmeZa
                 HealthIDCardInfoJObj.Add(MessageResource.Schema.code.ToString(), Resource.Atx_DEFAULT); //代碼
                 HealthIDCardInfoJObj.Add(MessageResource.Schema.funcName.ToString(), "HealthIDCardInfo"); //功能名稱
 
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.serialNumber.ToString(), atxWeb.GetHealthIDCardInfoSN().Replace("\0", "").Replace("\u0001", ""))); //卡序號
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.name.ToString(), atxWeb.GetHealthIDCardInfoName().Replace("\0", "").Replace("\u0001", ""))); //姓名
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.personalID.ToString(), atxWeb.GetHealthIDCardInfoPersonID().Replace("\0", "").Replace("\u0001", ""))); //身分證號
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.birthday.ToString(), atxWeb.GetHealthIDCardInfoBirthday().Replace("\0", "").Replace("\u0001", ""))); //生日
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.sex.ToString(), atxWeb.GetHealthIDCardInfoSEX().Replace("\0", "").Replace("\u0001", ""))); //性別
-                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.issueDate.ToString(), atxWeb.GetHealthIDCardInfoIssueDate().Replace("\0", "").Replace("\u0001", ""))); //發行日期
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.serialNumber.ToString(), atxClient.GetHealthIDCardInfoSN().Replace("\0", "").Replace("\u0001", ""))); //卡序號
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.name.ToString(), atxClient.GetHealthIDCardInfoName().Replace("\0", "").Replace("\u0001", ""))); //姓名
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.personalID.ToString(), atxClient.GetHealthIDCardInfoPersonID().Replace("\0", "").Replace("\u0001", ""))); //身分證號
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.birthday.ToString(), atxClient.GetHealthIDCardInfoBirthday().Replace("\0", "").Replace("\u0001", ""))); //生日
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.sex.ToString(), atxClient.GetHealthIDCardInfoSEX().Replace("\0", "").Replace("\u0001", ""))); //性別
+                HealthIDCardInfoJObj.Add(new JProperty(MessageResource.Health.issueDate.ToString(), atxClient.GetHealthIDCardInfoIssueDate().Replace("\0", "").Replace("\u0001", ""))); //發行日期
                 #endregion
 
                 return true;
@@ -74,11 +74,11 @@ namespace EvmeZa
             finally
             {
                 // The component is released on every path, including failure.
-                if (atxWeb != null)
+                if (atxClient != null)
                 {
-                    atxWeb.Finalize();
+                    atxClient.Finalize();
                 }
-                atxWeb = null;
+                atxClient = null;
             }
 
         }

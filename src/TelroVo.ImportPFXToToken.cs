@@ -11,9 +11,9 @@ namespace EvmeZa
         /// </summary>
         public static Boolean ImportPFXToToken(BrameroDTO.ImportPFXToToken inputData, out String message, out String code)
         {
-            Type AtxClientObject = null;
+            Type AtxClientType = null;
             dynamic AtxClient = null;
-            Type AtxUtilityObject = null;
+            Type AtxUtilityType = null;
             dynamic AtxUtility = null;
 
             message = "";
@@ -21,26 +21,26 @@ namespace EvmeZa
 
             try
             {
-                AtxClientObject = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (AtxClientObject == null)
+                AtxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (AtxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                AtxClient = Activator.CreateInstance(AtxClientObject);
+                AtxClient = Activator.CreateInstance(AtxClientType);
                 if (AtxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
 
-                AtxUtilityObject = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (AtxUtilityObject == null)
+                AtxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (AtxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
-                AtxUtility = Activator.CreateInstance(AtxUtilityObject);
+                AtxUtility = Activator.CreateInstance(AtxUtilityType);
                 if (AtxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
                 
                 var random = "";
-                var ru = new RandomUtility();
+                var randomUtility = new RandomUtility();
                 // One random value fills both label and id when both are missing, so the imported
                 // key and certificate share the same label and id.
-                random = ru.GenRandom(8);
+                random = randomUtility.GenRandom(8);
                 if (string.IsNullOrEmpty(inputData.label))
                     inputData.label = random;
                 if (string.IsNullOrEmpty(inputData.id))

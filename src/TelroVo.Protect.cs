@@ -13,23 +13,23 @@ namespace EvmeZa
         /// </summary>
         public static bool Protect(BrameroDTO.Protect inputData, out string atr, out string protectCode, out string message,out string code)
         {
-            Type AtxClientObj = null;
+            Type AtxClientType = null;
             dynamic AtxClient = null;
-            bool bl = false;
+            bool isSuccess = false;
             atr = "";
             protectCode = "";
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                AtxClientObj = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (AtxClientObj == null) throw new Exception(Resource.GetAtxClientNullError);
-                AtxClient = Activator.CreateInstance(AtxClientObj);
+                AtxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (AtxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                AtxClient = Activator.CreateInstance(AtxClientType);
                 if (AtxClient == null) throw new Exception(Resource.GetAtxClientNullError);
 
                 Object out_atrs = new object();
-                bl = (bool)AtxClient.GetAtrs(ref out_atrs);
-                if (!bl)
+                isSuccess = (bool)AtxClient.GetAtrs(ref out_atrs);
+                if (!isSuccess)
                 {
                     message = (string)AtxClient.GetErrorMessage();
                     code = (string)AtxClient.GetErrorCode();
@@ -65,8 +65,8 @@ namespace EvmeZa
                         return false;
                     }
 
-                    bl = (bool)AtxClient.GetCertFromToken(0.ToString(), -1, 1.ToString());
-                    if(!bl){
+                    isSuccess = (bool)AtxClient.GetCertFromToken(0.ToString(), -1, 1.ToString());
+                    if(!isSuccess){
                         if (AtxClient.GetErrorMessage().IndexOf("ExportCertificate failed") >= 0 && pkcs11.Equals("HCAPKCS11.dll"))
                             message= Resource.NotSupportThisHCA;
                         else

@@ -14,31 +14,31 @@ namespace EvmeZa
         /// </summary>
         public static bool ProtectByCardID(out string atr, out string  protectCode,out string message, out string code)
         {
-            Type t = null;
-            dynamic x = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
             bool rv = false;
             atr = "";
             protectCode = "";
             message = "";
             code = Resource.NancyCodeDefault;
             try {
-                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (t == null) throw new Exception(Resource.GetAtxClientNullError);
-                x = Activator.CreateInstance(t);
-                if (x == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) throw new Exception(Resource.GetAtxClientNullError);
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null) throw new Exception(Resource.GetAtxClientNullError);
                 object atrs = new object();
-                rv = x.GetAtrs(ref atrs);
+                rv = atxClient.GetAtrs(ref atrs);
                 if (!rv) { 
-                    message = x.GetErrorMessage();
-                    code = x.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return rv; }
                 // Two or more cards are refused, so the hash always belongs to exactly one card.
-                if (x.cardAtrsLength != 1) {
+                if (atxClient.cardAtrsLength != 1) {
                     message = Resource.ProtectCountLimit;
                     return false;
                 }
-                atr = x.GetCardAtrAt(0).ToString();
-                var cardID = x.GetCardID();
+                atr = atxClient.GetCardAtrAt(0).ToString();
+                var cardID = atxClient.GetCardID();
                 // An empty card number means this card type is not supported. It is reported as
                 // that, not as an error.
                 if(cardID.Equals(""))
@@ -59,8 +59,8 @@ namespace EvmeZa
             {
                 // The COM object is released even on early returns and exceptions, so it is not
                 // kept alive between requests.
-                if (x != null) x.Finalize();
-                x = null;    
+                if (atxClient != null) atxClient.Finalize();
+                atxClient = null;    
             }
         }
         /// <summary>
@@ -69,20 +69,20 @@ namespace EvmeZa
         /// </summary>
         public static bool WaitForRemove(WaitForRemove inputData, out bool rv, out string message, out string code)
         {
-            Type t = null;
-            dynamic x = null;
+            Type atxUtilityType = null;
+            dynamic atxUtility = null;
             rv = false;
             message = "";
             code = Resource.NancyCodeDefault;
             try
             {
-                t = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (t == null) throw new Exception(Resource.GetAtxUtilityNullError);
-                x = Activator.CreateInstance(t);
-                if (x == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null) throw new Exception(Resource.GetAtxUtilityNullError);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
+                if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
                 // The 0 and empty-string arguments are passed through to the COM method unchanged.
-                var checkR = x.WaitForRemove(inputData.atr, 0, "");
-                if(checkR == 10)
+                var result = atxUtility.WaitForRemove(inputData.atr, 0, "");
+                if(result == 10)
                 {
                     rv = false;
                 }
@@ -99,7 +99,7 @@ namespace EvmeZa
             }
             finally
             {
-                x = null;
+                atxUtility = null;
             }
         }
     }

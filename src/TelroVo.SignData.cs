@@ -14,13 +14,13 @@ namespace EvmeZa {
 									   out String message,
 									   out String code) {
 			
-			// asxATX sign management
-			Type asxAtxDocControl = null;
-			dynamic obj = null;
-			Type asxAtxCertControl = null;
-			dynamic cert = null;
-			Type asxAtxUtilityControl = null;
-			dynamic asxAtxUtility = null;
+			// AtxClient sign management
+			Type atxClientType = null;
+			dynamic atxClient = null;
+			Type atxCertificateType = null;
+			dynamic atxCertificate = null;
+			Type atxUtilityType = null;
+			dynamic atxUtility = null;
 			Boolean returnResult = false;
 
 			signature = "";
@@ -33,71 +33,71 @@ namespace EvmeZa {
 
 			try {
 				// Get the client control from environment.
-				asxAtxDocControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+				atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
 				// A null type means the ProgID is not registered on this machine, so signing
 				// cannot proceed.
-				if (asxAtxDocControl == null) {
+				if (atxClientType == null) {
 					throw new Exception(Resource.GetAtxClientNullError);
 				}
 
-				obj = Activator.CreateInstance(asxAtxDocControl);
-				if (obj == null) {
+				atxClient = Activator.CreateInstance(atxClientType);
+				if (atxClient == null) {
 					throw new Exception(Resource.GetAtxClientNullError);
 				}
 
 				// Get the certificate control from environment.
-				asxAtxCertControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
-				if (asxAtxCertControl == null) {
+				atxCertificateType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
+				if (atxCertificateType == null) {
 					throw new Exception(Resource.GetAtxCertificateNullError);
 				}
 
-				cert = Activator.CreateInstance(asxAtxCertControl);
-				if (cert == null) {
+				atxCertificate = Activator.CreateInstance(atxCertificateType);
+				if (atxCertificate == null) {
 					throw new Exception(Resource.GetAtxCertificateNullError);
 				}
 
 				// Check if the utility control is loaded
-				asxAtxUtilityControl = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-				if (asxAtxUtilityControl == null) {
+				atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+				if (atxUtilityType == null) {
 					throw new Exception(Resource.GetAtxUtilityNullError);
 				}
-				asxAtxUtility = Activator.CreateInstance(asxAtxUtilityControl);
-				if (asxAtxUtility == null) {
+				atxUtility = Activator.CreateInstance(atxUtilityType);
+				if (atxUtility == null) {
 					throw new Exception(Resource.GetAtxUtilityNullError);
 				}
 
 				// --------------------------------------------------
-				// ---------- Get set AtxClientAk operation ---------
+				// ---------- Get set AtxClient operation -----------
 				// --------------------------------------------------
 
-				// Let's try to set asxAtxAk signing algorithm
-				obj.RSASignAlg(inputData.signAlg.Value);
+				// Let's try to set the AtxClient signing algorithm
+				atxClient.RSASignAlg(inputData.signAlg.Value);
 				
 				// Slot and handle are optional; when null, the client keeps whatever it already
 				// has set.
 				if (inputData.slot != null) {
-					// Let's try to set asxAtxAk slot
-					obj.tokenSlot = inputData.slot.Value;
+					// Let's try to set the AtxClient slot
+					atxClient.tokenSlot = inputData.slot.Value;
 				}
 
 				if (inputData.handle != null) {
-					// Let's try to set asxAtxAk handle
-					obj.tokenHandle = inputData.handle.Value;
+					// Let's try to set the AtxClient handle
+					atxClient.tokenHandle = inputData.handle.Value;
 				}
 
-				// Let's try to get asxAtxAk signature
-				if (!obj.ServiceSignData(inputData.pkcs11, inputData.ticket, inputData.pincode, inputData.sigFormat.Value)) {
-					message = obj.GetErrorMessage();
-					code = obj.GetErrorCode();
+				// Let's try to get the AtxClient signature
+				if (!atxClient.ServiceSignData(inputData.pkcs11, inputData.ticket, inputData.pincode, inputData.sigFormat.Value)) {
+					message = atxClient.GetErrorMessage();
+					code = atxClient.GetErrorCode();
 					// A failed signing call returns false with the component's own message and
 					// code; the finally block still releases the client.
 					return returnResult;
 				}
 
-				signature = obj.signature;
+				signature = atxClient.signature;
 				// The certificates are converted to Base64 before being returned, and the same
 				// text feeds the certificate control below.
-				certificate = asxAtxUtility.BSTR_BinToB64(obj.certificates);
+				certificate = atxUtility.BSTR_BinToB64(atxClient.certificates);
 				// -------------------------------------------------
 
 				// -------------------------------------------------
@@ -105,12 +105,12 @@ namespace EvmeZa {
 				// ------ Get set asxAtxCert certificate info ------
 
 				// Set Base64 cert
-				cert.B64Cert = certificate;
+				atxCertificate.B64Cert = certificate;
 				// Get cert infos
-				certInfoObject = GetCertificateInfos(cert, asxAtxUtility, certInfoObject, certificate, 1);
+				certInfoObject = GetCertificateInfos(atxCertificate, atxUtility, certInfoObject, certificate, CERT_FMT_BASE64);
 				// -------------------------------------------------
 
-				code = obj.GetErrorCode();
+				code = atxClient.GetErrorCode();
 				// Only this point reports success, after the signature, certificate and details
 				// are all set.
 				returnResult = true;
@@ -122,13 +122,13 @@ namespace EvmeZa {
 				message += x.Message;
 			}
 			finally {
-				if (obj != null) {
+				if (atxClient != null) {
 					// Finalize is called only on the client object, and only when it was created.
-					obj.Finalize();
+					atxClient.Finalize();
 				}
-				obj = null;
-				cert = null;
-				asxAtxUtility = null;
+				atxClient = null;
+				atxCertificate = null;
+				atxUtility = null;
 			} // Finally
 
 			return returnResult;

@@ -70,7 +70,7 @@ namespace EvmeZa
                 // The parsed details are read from the same Base64 certificate string returned to
                 // the caller, so both describe the one signer certificate.
                 AtxCertObject.B64Cert = certificate;
-                certInfoObject = GetCertificateInfos(AtxCertObject, AtxUtilityObject, certInfoObject, certificate, 1);
+                certInfoObject = GetCertificateInfos(AtxCertObject, AtxUtilityObject, certInfoObject, certificate, CERT_FMT_BASE64);
                 code = AtxClientObject.GetErrorCode();
                 return true;
             }

@@ -17,9 +17,9 @@ namespace EvmeZa
             dynamic objAtxClient = null;
 
             Type TypeAtxCertificate = null;
-            dynamic objAccount_AtxCert = null;
+            dynamic objAtxCertificate = null;
 
-            Type TypeAtxClient2 = null;
+            Type TypeAtxUtility = null;
             dynamic objAtxUtility = null;
 
             signature = "";
@@ -45,16 +45,16 @@ namespace EvmeZa
                 TypeAtxCertificate = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxCertificate");
                 if (TypeAtxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
-                objAccount_AtxCert = Activator.CreateInstance(TypeAtxCertificate);
-                if (objAccount_AtxCert == null)
+                objAtxCertificate = Activator.CreateInstance(TypeAtxCertificate);
+                if (objAtxCertificate == null)
                     throw new Exception(Resource.GetAtxCertificateNullError);
 
                 //實體化 AtxUtility
-                TypeAtxClient2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (TypeAtxClient2 == null)
+                TypeAtxUtility = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (TypeAtxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
-                objAtxUtility = Activator.CreateInstance(TypeAtxClient2);
+                objAtxUtility = Activator.CreateInstance(TypeAtxUtility);
                 if (objAtxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
 
@@ -62,10 +62,10 @@ namespace EvmeZa
                 objAtxClient.RSASignAlg(inputData.signAlg.Value);
 
                 //由私鍵的PFX與其密碼，產生一個電子簽章及該PFX內的公開憑證資訊
-                dynamic v = objAtxClient.ServiceSignDataByPFXData(inputData.pfx, inputData.pfxPwd, inputData.ticket, inputData.sigFormat.Value);
+                dynamic isSuccess = objAtxClient.ServiceSignDataByPFXData(inputData.pfx, inputData.pfxPwd, inputData.ticket, inputData.sigFormat.Value);
                 // On failure the component's own text and code are returned instead of the default
                 // code.
-                if (!v)
+                if (!isSuccess)
                 {
                     //取得錯誤原因
                     message = objAtxClient.GetErrorMessage();
@@ -78,12 +78,11 @@ namespace EvmeZa
                     signature = objAtxClient.signature;
 
                     //因為是binary格式資料，所以先轉base64格式
-                    string PubData = objAtxUtility.BSTR_BinToB64(objAtxClient.certificates);
-                    certificate = PubData;
-                    objAccount_AtxCert.B64Cert = PubData;
+                    certificate = objAtxUtility.BSTR_BinToB64(objAtxClient.certificates);
+                    objAtxCertificate.B64Cert = certificate;
 
                     //解析公開憑證資訊
-                    certInfoObject = GetCertificateInfos(objAccount_AtxCert, objAtxUtility, certInfoObject, PubData, 1);
+                    certInfoObject = GetCertificateInfos(objAtxCertificate, objAtxUtility, certInfoObject, certificate, CERT_FMT_BASE64);
 
                     // The code is read again on success, so callers get the component's code, not
                     // the default.
@@ -105,7 +104,7 @@ namespace EvmeZa
                     objAtxClient.Finalize();
                 // Only the client gets Finalize; the other two objects are only dropped.
                 objAtxClient = null;
-                objAccount_AtxCert = null;
+                objAtxCertificate = null;
                 objAtxUtility = null;
             }
         }

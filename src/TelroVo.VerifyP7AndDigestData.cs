@@ -10,34 +10,34 @@ namespace EvmeZa
         /// </summary>
         public static bool VerifyP7(BrameroDTO.VerifyP7 inputData, out string message, out string code)
         {
-            Type oType = null;
-            dynamic oObj = null;
+            Type atxClientType = null;
+            dynamic atxClient = null;
 
             message = "";
             code = Resource.NancyCodeDefault;
 
             try
             {
-                oType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (oType == null) { throw new Exception(Resource.GetAtxClientNullError); }
+                atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null) { throw new Exception(Resource.GetAtxClientNullError); }
 
-                oObj = Activator.CreateInstance(oType);
+                atxClient = Activator.CreateInstance(atxClientType);
 
-                if (oObj == null) { throw new Exception(Resource.GetAtxClientNullError); }
+                if (atxClient == null) { throw new Exception(Resource.GetAtxClientNullError); }
 
                 // isVerifyCert must be set, because reading .Value on a null nullable throws,
                 // which lands in the catch with the default code.
-                if (!oObj.VerifyP7(inputData.p7, inputData.isVerifyCert.Value, inputData.rootCert, inputData.p7Format.ToString()))
+                if (!atxClient.VerifyP7(inputData.p7, inputData.isVerifyCert.Value, inputData.rootCert, inputData.p7Format.ToString()))
                 {
-                    message = oObj.GetErrorMessage();
-                    code = oObj.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
 
                     return false;
                 }
 
                 // On success the code still comes from the component, so callers see its own
                 // success code.
-                code = oObj.GetErrorCode();
+                code = atxClient.GetErrorCode();
                 return true;
             }
             catch (Exception ex)
@@ -51,11 +51,11 @@ namespace EvmeZa
             {
                 // The component is released in finally so it is finalized even when verification
                 // throws.
-                if (oObj != null)
+                if (atxClient != null)
                 {
-                    oObj.Finalize();
+                    atxClient.Finalize();
                 }
-                oObj = null;
+                atxClient = null;
             }
 
             
@@ -64,8 +64,8 @@ namespace EvmeZa
 
         public static bool DigestData(BrameroDTO.DigestData inputData, out string hashValue, out string message, out string code)
         {
-            Type oType = null;
-            dynamic oObj = null;
+            Type atxUtilityType = null;
+            dynamic atxUtility = null;
 
             hashValue = "";
             message = "";
@@ -73,22 +73,22 @@ namespace EvmeZa
 
             try
             {
-                oType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (oType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
 
-                oObj = Activator.CreateInstance(oType);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
 
-                if (oObj == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
+                if (atxUtility == null) { throw new Exception(Resource.GetAtxUtilityNullError); }
 
-                dynamic myAlog = oObj.DigestData(inputData.data, (int)inputData.algorithm);
+                dynamic digest = atxUtility.DigestData(inputData.data, (int)inputData.algorithm);
 
 
                 // Only formats 0 (hex) and 1 (Base64) produce text; any other value still returns
                 // true with an empty hashValue.
                 switch (inputData.hashFormat)
                 {
-                    case 0: hashValue = oObj.BSTR_BinToHexString(myAlog); break;
-                    case 1: hashValue = oObj.BSTR_BinToB64(myAlog); break;
+                    case 0: hashValue = atxUtility.BSTR_BinToHexString(digest); break;
+                    case 1: hashValue = atxUtility.BSTR_BinToB64(digest); break;
                     default: break;
                 }
 
@@ -104,7 +104,7 @@ namespace EvmeZa
             }
             finally
             {
-                oObj = null;
+                atxUtility = null;
             }    
           
         }

@@ -7,7 +7,7 @@ namespace EvmeZa
     {
         public static bool WaitForInsert(WaitForInsert inputData, out bool rv, out string message, out string code)
         {
-            const int PIN_TRY_3_TIMES = 10;
+            const int READER_NOT_FOUND = 10;
             Type atxClientType = null;
             dynamic atxClient = null;
             Type atxUtilityType = null;
@@ -28,8 +28,8 @@ namespace EvmeZa
                 atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null) throw new Exception(Resource.GetAtxUtilityNullError);
 
-                var id = atxUtility.WaitForInsert(inputData.atr, 0, "");
-                if (id == PIN_TRY_3_TIMES)
+                var result = atxUtility.WaitForInsert(inputData.atr, 0, "");
+                if (result == READER_NOT_FOUND)
                 {
                     rv = false;
                 }

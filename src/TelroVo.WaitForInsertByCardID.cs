@@ -12,61 +12,61 @@ namespace EvmeZa
 			// Return contract: the bool reports whether the check ran to a verdict; rv carries the
 			// verdict. A missing reader or an ID mismatch still returns true with rv false and
 			// code Atx_DEFAULT.
-			Type type = null;
-			dynamic obj = null;
-            Type type2 = null;
-            dynamic obj2 = null;
+			Type atxClientType = null;
+			dynamic atxClient = null;
+            Type atxUtilityType = null;
+            dynamic atxUtility = null;
 			bool flag = false;
 			rv = false;
             message = "";
             code = Resource.NancyCodeDefault;
 			try
 			{
-				type = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-				if (type == null)
+				atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+				if (atxClientType == null)
 				{
 					throw new Exception(Resource.GetAtxClientNullError);
 				}
-				obj = Activator.CreateInstance(type);
-				if (obj == null)
+				atxClient = Activator.CreateInstance(atxClientType);
+				if (atxClient == null)
 				{
 					throw new Exception(Resource.GetAtxClientNullError);
 				}
-                type2 = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (type2 == null)
+                atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 }
-                obj2 = Activator.CreateInstance(type2);
-                if (obj2 == null)
+                atxUtility = Activator.CreateInstance(atxUtilityType);
+                if (atxUtility == null)
                 {
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 }
 
 				// atr 값에 해당하는 아레스 카드 리더기가 존재하는지 확인 후 카드 ID 획득
-				var cardID = obj2.WaitForInsert(inputData.atr, 0, "");
+				var result = atxUtility.WaitForInsert(inputData.atr, 0, "");
 				// A WaitForInsert result of 10 means no reader matches the given atr; that is
 				// reported as a normal failure, not an error.
-				if (cardID == 10)
+				if (result == 10)
 				{
 					// 지정한 시리얼에 해당하는 아레스 카드 리더기 없음
 					rv = false;
 				}
 				else
 				{
-					object obj3 = new object();
-					flag = obj.GetAtrs(ref obj3);
+					object atrs = new object();
+					flag = atxClient.GetAtrs(ref atrs);
 					if (flag)
 					{
 						// Exactly one card must be present; zero or several ATRs fail with
-						// ProtectCountLimit, and the finally block still finalizes obj.
-						if (obj.cardAtrsLength != 1)
+						// ProtectCountLimit, and the finally block still finalizes atxClient.
+						if (atxClient.cardAtrsLength != 1)
 						{
 							message = Resource.ProtectCountLimit;
 							return false;
 						}
-						obj.Finalize();
-						var vid = obj.GetCardID();
+						atxClient.Finalize();
+						var vid = atxClient.GetCardID();
 						// The protection code is compared against the SHA1 of the card ID, so
 						// inputData.protectCode must be in the same form BrameroUtility.SHA1 returns.
 						if (BrameroUtility.SHA1(vid).Equals(inputData.protectCode))
@@ -79,8 +79,8 @@ namespace EvmeZa
 					}
 					else
 					{
-						message = obj.GetErrorMessage();
-						code = obj.GetErrorCode();
+						message = atxClient.GetErrorMessage();
+						code = atxClient.GetErrorCode();
 						return false;
 					}
 				}
@@ -97,12 +97,12 @@ namespace EvmeZa
 			}
 			finally
 			{
-                if (obj != null)
+                if (atxClient != null)
                 {
-                    obj.Finalize();
+                    atxClient.Finalize();
                 }
-				obj = null;
-                obj2 = null;
+				atxClient = null;
+                atxUtility = null;
 			}
 		}
     }

@@ -7,22 +7,22 @@ namespace EvmeZa
     {
         public static bool WriteFile(WriteBinaryFile inputData, out string message, out string code)
         {
-            dynamic obj = null;
+            dynamic atxClient = null;
             dynamic atxUtility = null;
             message = string.Empty;
             code = Resource.NancyCodeDefault;
             try
             {
-                Type ObjType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
-                if (ObjType == null)
+                Type atxClientType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxClient");
+                if (atxClientType == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                obj = Activator.CreateInstance(ObjType);
-                if (obj == null)
+                atxClient = Activator.CreateInstance(atxClientType);
+                if (atxClient == null)
                     throw new Exception(Resource.GetAtxClientNullError);
-                Type utilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
-                if (utilityType == null)
+                Type atxUtilityType = BrameroUtility.GetTypeFromProgID("TelroVoAtx.AtxUtility");
+                if (atxUtilityType == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
-                atxUtility = Activator.CreateInstance(utilityType);
+                atxUtility = Activator.CreateInstance(atxUtilityType);
                 if (atxUtility == null)
                     throw new Exception(Resource.GetAtxUtilityNullError);
                 dynamic data = null;
@@ -37,14 +37,14 @@ namespace EvmeZa
                     default:
                         break;
                 }
-                dynamic result = obj.WriteFile(inputData.filePath, data);
+                dynamic result = atxClient.WriteFile(inputData.filePath, data);
                 if (!result)
                 {
-                    message = obj.GetErrorMessage();
-                    code = obj.GetErrorCode();
+                    message = atxClient.GetErrorMessage();
+                    code = atxClient.GetErrorCode();
                     return false;
                 }
-                code = obj.GetErrorCode();
+                code = atxClient.GetErrorCode();
                 return true;
 
             }
@@ -56,9 +56,9 @@ namespace EvmeZa
             }
             finally
             {
-                if (obj != null)
-                    obj.Finalize();
-                obj = null;
+                if (atxClient != null)
+                    atxClient.Finalize();
+                atxClient = null;
                 atxUtility = null;
             }
         }
