@@ -85,20 +85,20 @@ namespace EvmeZa
                 // reads them while signing.
                 if (atx.ServiceEncodeP7SignedData(inputData.pkcs11, inputData.ticket, inputData.pincode, inputData.p7Format.Value))
                 {
-                    p7SignedData = (string)atx.p7SignedData;
-                    signature = (string)atx.signature;
-                    certificate = (string)atxUtil.BSTR_BinToB64(atx.certificates);
+                    p7SignedData = atx.p7SignedData;
+                    signature = atx.signature;
+                    certificate = atxUtil.BSTR_BinToB64(atx.certificates);
                     // The certificate details are read from the Base64 form of the certificate
                     // returned by the signing call.
                     atxCert.B64Cert = certificate;
                     certInfoObject = GetCertificateInfos(atxCert, atxUtil, certInfoObject, certificate, CERT_FMT_BASE64);
-                    code = (string)atx.GetErrorCode();
+                    code = atx.GetErrorCode();
                     result = true;
                 }
                 else
                 {
-                    message = (string)atx.GetErrorMessage();
-                    code = (string)atx.GetErrorCode();
+                    message = atx.GetErrorMessage();
+                    code = atx.GetErrorCode();
                     result = false;
                 }
             }

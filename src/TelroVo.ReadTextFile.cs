@@ -29,14 +29,14 @@ namespace EvmeZa
 
                 if (!returnValue)
                 {
-                    message = (string)AtxClient.GetErrorMessage();
-                    code = (string)AtxClient.GetErrorCode();
+                    message = AtxClient.GetErrorMessage();
+                    code = AtxClient.GetErrorCode();
                     return false;
                 }
                 else
                 {
-                    fileContent = (string)AtxClient.fileContent;
-                    code = (string)AtxClient.GetErrorCode();
+                    fileContent = AtxClient.fileContent;
+                    code = AtxClient.GetErrorCode();
                     return true;
                 }
             }
