@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace EvmeZa {
 	internal partial class TelroVo {
 		/// <summary>
-		/// This class take care on binding our asxAtx Object
+		/// This class take care on binding our AtxClient Object
 		/// We will call the Ax and his method to get a valid signature and Certificate
 		/// </summary>
 		public static Boolean SignData(BrameroDTO.SignData inputData,
@@ -102,7 +102,7 @@ namespace EvmeZa {
 
 				// -------------------------------------------------
 				// -- If needed we can get certificate info for the return response --
-				// ------ Get set asxAtxCert certificate info ------
+				// ------ Get set AtxCertificate certificate info ------
 
 				// Set Base64 cert
 				atxCertificate.B64Cert = certificate;
