@@ -5,9 +5,11 @@ namespace EvmeZa
 {
     partial class TelroVo
     {
+        // What AtxUtility.WaitForInsert answers when no reader matches the given atr.
+        private const int READER_NOT_FOUND = 10;
+
         public static bool WaitForInsert(WaitForInsert inputData, out bool rv, out string message, out string code)
         {
-            const int READER_NOT_FOUND = 10;
             Type atxClientType = null;
             dynamic atxClient = null;
             Type atxUtilityType = null;

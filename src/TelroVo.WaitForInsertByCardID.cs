@@ -45,9 +45,8 @@ namespace EvmeZa
 
 				// atr 값에 해당하는 아레스 카드 리더기가 존재하는지 확인 후 카드 ID 획득
 				var result = atxUtility.WaitForInsert(inputData.atr, 0, "");
-				// A WaitForInsert result of 10 means no reader matches the given atr; that is
-				// reported as a normal failure, not an error.
-				if (result == 10)
+				// No reader matching the given atr is reported as a normal failure, not an error.
+				if (result == READER_NOT_FOUND)
 				{
 					// 지정한 시리얼에 해당하는 아레스 카드 리더기 없음
 					rv = false;
